@@ -1,0 +1,76 @@
+using Sitecore.Diagnostics;
+using System.Web.Profile;
+using System.Configuration;
+using System.Collections;
+using System;
+using LightLDAP.Configurations;
+
+namespace LightLDAP.Utility
+{
+  /// <summary>
+  /// Maps profile properties to directory-backed ADSettingsProperty objects. The map holds only
+  /// FullName, and only when a directory attribute is set for it.
+  /// </summary>
+  public class SettingsPropertyUtil
+  {
+    private static Hashtable mapTable;
+
+    /// <summary>
+    /// Built once per AppDomain, so changing the setting later has no effect until the application
+    /// restarts.
+    /// </summary>
+    static SettingsPropertyUtil()
+    {
+      SettingsPropertyUtil.mapTable = new Hashtable();
+      if (string.IsNullOrEmpty(Settings.FullNamePropertyName))
+        return;
+      // CustomProviderData carries the directory attribute name that backs FullName.
+      SettingsProperty prop = new SettingsProperty("FullName", typeof (string), (SettingsProvider) ProfileManager.Provider, false, (object) null, SettingsSerializeAs.ProviderSpecific, new SettingsAttributeDictionary(), true, true)
+      {
+        Attributes = {
+          ["CustomProviderData"] = ((object) Settings.FullNamePropertyName)
+        }
+      };
+      SettingsPropertyUtil.mapTable.Add((object) "FullName", (object) prop);
+    }
+
+    /// <summary>
+    /// Properties that are neither directory properties nor in the map are left out of the result.
+    /// providerName is checked for null but not otherwise used.
+    /// </summary>
+    public static SettingsPropertyCollection GetRelevantProperties(SettingsPropertyCollection inputProperties, string providerName)
+    {
+      Assert.ArgumentNotNull((object) providerName, nameof (providerName));
+      SettingsPropertyCollection properties = new SettingsPropertyCollection();
+      foreach (SettingsProperty settingsProperty in inputProperties)
+      {
+        if (ADSettingsProperty.IsADProperty(settingsProperty))
+          properties.Add((SettingsProperty) new ADSettingsProperty(settingsProperty));
+        else if (SettingsPropertyUtil.mapTable.Contains((object) settingsProperty.Name))
+          properties.Add((SettingsProperty) new ADSettingsProperty((SettingsProperty) SettingsPropertyUtil.mapTable[(object) settingsProperty.Name]));
+      }
+      return properties;
+    }
+
+    public static SettingsPropertyValueCollection GetRelevantPropertyValues(SettingsPropertyValueCollection inputValues, string providerName)
+    {
+      Assert.ArgumentNotNull((object) providerName, nameof (providerName));
+      SettingsPropertyValueCollection propertyValues = new SettingsPropertyValueCollection();
+      foreach (SettingsPropertyValue settingsPropertyValue in inputValues)
+      {
+        if (ADSettingsProperty.IsADProperty(settingsPropertyValue.Property))
+          propertyValues.Add(settingsPropertyValue);
+        else if (SettingsPropertyUtil.mapTable.Contains((object) settingsPropertyValue.Name))
+        {
+          // Wraps the value in the mapped property while keeping its data and dirty flag, so that
+          // changed values are still written back.
+          SettingsPropertyValue settingsPropertyValue1 = new SettingsPropertyValue((SettingsProperty) SettingsPropertyUtil.mapTable[(object) settingsPropertyValue.Name]);
+          settingsPropertyValue1.PropertyValue = settingsPropertyValue.PropertyValue;
+          settingsPropertyValue1.IsDirty = settingsPropertyValue.IsDirty;
+          propertyValues.Add(settingsPropertyValue1);
+        }
+      }
+      return propertyValues;
+    }
+  }
+}
