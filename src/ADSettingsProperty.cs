@@ -1,6 +1,6 @@
 using System;
 using System.Configuration;
-using LightLDAP.Configurations.Settings;
+using static LightLDAP.Configurations.Settings;
 using LightLDAP.Diagnostic;
 using Sitecore.Diagnostics;
 

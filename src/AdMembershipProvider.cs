@@ -3,6 +3,7 @@ using System.Collections.Specialized;
 using System.DirectoryServices;
 using System.Web.Security;
 using LightLDAP.ActiveDirectory;
+using LightLDAP.Filtering;
 
 namespace LightLDAP
 {

@@ -14,6 +14,7 @@ namespace LightLDAP
     using Resources;
     using Configurations;
     using Utility;
+    using Filtering;
     using DirectoryEntry = ActiveDirectory.DirectoryEntry;
 
 

@@ -22,6 +22,7 @@ namespace LightLDAP
   using static LightLDAP.Configurations.ObjectAttribute;
 
   using ConditionLog = LightLDAP.Diagnostic.ConditionLog;
+  using DirectoryEntry = System.DirectoryServices.DirectoryEntry;
 
   /// <summary>
   /// Переопределяем AD провайдер для более тесной интеграции с Sitecore.
@@ -325,7 +326,7 @@ namespace LightLDAP
             // rather than looked up.
             if (this.settings.UserNameIsUpn && username.IndexOf('\\') != -1)
             {
-                throw new ArgumentException(SR.GetString(SR.GetString(SR.USER_CONTAINS_BACKSLASH), username));
+                throw new ArgumentException(SR.GetString(SR.USER_CONTAINS_BACKSLASH, username));
             }
 
             // ignoreCustomFilter is false, so a user outside the global filter is not found and
@@ -1299,11 +1300,11 @@ namespace LightLDAP
                             var userAccountControl = DataHelper.GetInt(userEntry, UserAccountControl);
                             if (adUser.IsApproved)
                             {
-                                userAccountControl &= ~(int)ADS_USER_FLAG_ENUM.ADS_UF_ACCOUNTDISABLE;
+                                userAccountControl &= ~(int)UserAccountControlBits.ADS_UF_ACCOUNTDISABLE;
                             }
                             else
                             {
-                                userAccountControl |= (int)ADS_USER_FLAG_ENUM.ADS_UF_ACCOUNTDISABLE;
+                                userAccountControl |= (int)UserAccountControlBits.ADS_UF_ACCOUNTDISABLE;
                             }
 
                             userEntry.Properties[UserAccountControl].Value = userAccountControl;

@@ -17,7 +17,7 @@ namespace LightLDAP
     using Sitecore.Security.Domains;
     using Sitecore.StringExtensions;
     using Configurations;
-    using Configurations.Settings;
+    using static Configurations.Settings;
     using Utility;
     using DataSource;
     using Filtering;

@@ -17,11 +17,13 @@ using LightLDAP.Utility;
 using Sitecore;
 using Sitecore.Diagnostics;
 using Sitecore.Pipelines;
+using Sitecore.StringExtensions;
 using System;
 using System.Collections.Specialized;
 using System.Configuration.Provider;
 using System.Reflection;
 using System.Text;
+using DirectoryEntry = System.DirectoryServices.DirectoryEntry;
 
 namespace LightLDAP
 {
@@ -741,7 +743,7 @@ namespace LightLDAP
 
       // If at least one Role exist
       // Remove domain part
-      usernames.ForEach(s => DNParser.TrimDomain(s));
+      for (var i = 0; i < usernames.Count; i++) usernames[i] = DNParser.TrimDomain(usernames[i]);
 
       // Before check, need to check if blanks
       // and if user does exist

@@ -30,7 +30,7 @@ namespace LightLDAP.Configurations
         public static readonly string SAMAccountName = "sAMAccountName";
         public static readonly string TokenGroups = "tokenGroups";
         public static readonly string UserAccountControl = "userAccountControl";
-        public static readonly string UserAccountControlComputed = "msDSUserAccountControlComputed";
+        public static readonly string UserAccountControlComputed = "msDS-User-Account-Control-Computed";
         public static readonly string USNChanged = "usnchanged";
         public static readonly string USNCreated = "usncreated";
         public static readonly string WhenCreated = "whenCreated";

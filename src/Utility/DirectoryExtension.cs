@@ -53,7 +53,7 @@ namespace LightLDAP.Utility
       return directoryEntry.GetDirectoryEntry();
     }
 
-    public static ISearchResult FindOne(this IDirectorySearcher searcher, IDirectoryEntry root, string filter, string[] attributes)
+    public static ISearchResult FindOne(this IDirectorySearcher searcher, IDirectoryEntry root, string filter, params string[] attributes)
     {
       return searcher.FindOne(root, filter, attributes, SearchScope.Subtree);
     }

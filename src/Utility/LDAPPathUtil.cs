@@ -77,7 +77,7 @@ namespace LightLDAP.Utility
 
     public static bool GetReadOnly(string connectionStringName)
     {
-      string parameterValue = LDAPPathUtil.GetParameterValue(connectionStringName, Configurations.Constants.ReadOnly.ToLower());
+      string parameterValue = LDAPPathUtil.GetParameterValue(connectionStringName, Constants.ReadOnly.ToLower());
       // A missing or empty value means false, and so does a value that cannot be read as a
       // boolean.
       return !string.IsNullOrEmpty(parameterValue) && MainUtil.GetBool(parameterValue, false);
@@ -85,7 +85,7 @@ namespace LightLDAP.Utility
 
     public static string GetRootDSEPath(string server)
     {
-      return string.Join(string.Empty, Configurations.Constants.LdapPrefix, server, "/", Configurations.Constants.RootDSE);
+      return string.Join(string.Empty, Constants.LdapPrefix, server, "/", Constants.RootDSE);
     }
 
     /// <summary>
@@ -95,9 +95,9 @@ namespace LightLDAP.Utility
     public static string GetServer(string ldapPath)
     {
       Assert.ArgumentNotNullOrEmpty(ldapPath, nameof (ldapPath));
-      if (!ldapPath.Contains(Configurations.Constants.LdapPrefix))
+      if (!ldapPath.Contains(Constants.LdapPrefix))
         return (string) null;
-      int num = ldapPath.IndexOf(Configurations.Constants.LdapPrefix) + Configurations.Constants.LdapPrefix.Length;
+      int num = ldapPath.IndexOf(Constants.LdapPrefix) + Constants.LdapPrefix.Length;
       int length = ldapPath.IndexOf("/", num);
       if (length < 0)
         length = ldapPath.Length;

@@ -36,7 +36,7 @@ namespace LightLDAP.Utility
       type.InvokeMember(methodName, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.InvokeMethod, (Binder) null, (object) null, args);
     }
 
-    public static T ExecuteMethod<T>(System.Type type, string methodName, object obj, object[] args)
+    public static T ExecuteMethod<T>(System.Type type, string methodName, object obj, params object[] args)
     {
       return (T) type.InvokeMember(methodName, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.InvokeMethod, (Binder) null, obj, args);
     }

@@ -11,7 +11,7 @@ namespace LightLDAP.Utility
   /// Maps profile properties to directory-backed ADSettingsProperty objects. The map holds only
   /// FullName, and only when a directory attribute is set for it.
   /// </summary>
-  public class SettingsPropertyUtil
+  public static class SettingsPropertyUtil
   {
     private static Hashtable mapTable;
 
@@ -38,7 +38,7 @@ namespace LightLDAP.Utility
     /// Properties that are neither directory properties nor in the map are left out of the result.
     /// providerName is checked for null but not otherwise used.
     /// </summary>
-    public static SettingsPropertyCollection GetRelevantProperties(SettingsPropertyCollection inputProperties, string providerName)
+    public static SettingsPropertyCollection GetRelevantProperties(this SettingsPropertyCollection inputProperties, string providerName)
     {
       Assert.ArgumentNotNull((object) providerName, nameof (providerName));
       SettingsPropertyCollection properties = new SettingsPropertyCollection();
@@ -52,7 +52,7 @@ namespace LightLDAP.Utility
       return properties;
     }
 
-    public static SettingsPropertyValueCollection GetRelevantPropertyValues(SettingsPropertyValueCollection inputValues, string providerName)
+    public static SettingsPropertyValueCollection GetRelevantPropertyValues(this SettingsPropertyValueCollection inputValues, string providerName)
     {
       Assert.ArgumentNotNull((object) providerName, nameof (providerName));
       SettingsPropertyValueCollection propertyValues = new SettingsPropertyValueCollection();

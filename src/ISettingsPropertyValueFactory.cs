@@ -1,0 +1,8 @@
+namespace LightLDAP {
+    /// <summary>
+    /// Builds the typed value for a directory-backed profile property.
+    /// </summary>
+    public interface ISettingsPropertyValueFactory {
+        ADSettingsPropertyValue GetSettingsPropertyValue(ADSettingsProperty property);
+    }
+}
