@@ -85,6 +85,8 @@ namespace LightLDAP.Utility
       do
       {
         string str1 = "{0};range={1}-{2}".FormatWith((object)attribute, (object)num1, (object)num2);
+        // Only this window is asked for: a server answers just one range of an attribute per search.
+        searcher.PropertiesToLoad.Clear();
         ISearchResult oneResult = searcher.FindOne(root, filter, new string[1]
         {
           str1
