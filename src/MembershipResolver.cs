@@ -409,10 +409,9 @@ namespace LightLDAP
                     IEnumerable<string> sequence;
                     using (var searcher = this.GetAdSearcher())
                     {
-                        // The sequence is lazy, so the lookups by DN run when it is enumerated,
-                        // after the searcher in this using block has been disposed, and they run
-                        // once for each of the two AddRange calls.
-                        sequence = DataHelper.GetStrings(row, ObjectAttribute.MemberOf).Select(s => DirectoryExtension.GetSAMAccountNameByDN(searcher, this.Root, s)).Distinct().Where(s => !string.IsNullOrEmpty(s));    
+                        // The lookups by DN run here, while the searcher in this using block is
+                        // still open, and once for both AddRange calls below.
+                        sequence = DataHelper.GetStrings(row, ObjectAttribute.MemberOf).Select(s => DirectoryExtension.GetSAMAccountNameByDN(searcher, this.Root, s)).Distinct().Where(s => !string.IsNullOrEmpty(s)).ToList();    
                     }
                    
                     roles.AddRange(sequence);

@@ -48,6 +48,8 @@ namespace System.DirectoryServices
         public static LdapConnection Open(string server, string user, string password)
         {
             var connection = new LdapConnection();
+            // Its finalizer would write to a socket already closed at exit; closing is explicit.
+            GC.SuppressFinalize(connection);
             var parts = server.Split(':');
             try
             {
