@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Security.Principal;
 using System.Text.RegularExpressions;
 using System.Web.Security;
 
@@ -25,7 +26,26 @@ namespace LightLDAP.Example
             ["delete-role"] = a => Roles.Provider.DeleteRole(a[0], a.Length < 2 || bool.Parse(a[1])),
             ["add-users-to-roles"] = a => Done(() => Roles.Provider.AddUsersToRoles(List(a[0]), List(a[1]))),
             ["remove-users-from-roles"] = a => Done(() => Roles.Provider.RemoveUsersFromRoles(List(a[0]), List(a[1]))),
+
+            ["validate"] = a => Membership.Provider.ValidateUser(a[0], a[1]),
+            ["get-user"] = a => Show(Membership.Provider.GetUser(a[0], false)),
+            ["get-user-by-key"] = a => Show(Membership.Provider.GetUser(new SecurityIdentifier(a[0]), false)),
+            ["user-by-email"] = a => Membership.Provider.GetUserNameByEmail(a[0]),
+            ["create-user"] = a => Show(Membership.Provider.CreateUser(a[0], a[1], At(a, 2), At(a, 3), At(a, 4), a.Length < 6 || bool.Parse(a[5]), null, out var status)) ?? status.ToString(),
+            ["delete-user"] = a => Membership.Provider.DeleteUser(a[0], true),
+            ["update-user"] = a => Done(() => Membership.Provider.UpdateUser(Update(Membership.Provider.GetUser(a[0], false), a.Skip(1)))),
+            ["find-users-by-name"] = a => Page((int i, int s, out int t) => Membership.Provider.FindUsersByName(a[0], i, s, out t), a.Skip(1)),
+            ["find-users-by-email"] = a => Page((int i, int s, out int t) => Membership.Provider.FindUsersByEmail(a[0], i, s, out t), a.Skip(1)),
+            ["all-users"] = a => Page((int i, int s, out int t) => Membership.Provider.GetAllUsers(i, s, out t), a),
+            ["change-password"] = a => Membership.Provider.ChangePassword(a[0], a[1], a[2]),
+            ["change-question-and-answer"] = a => Membership.Provider.ChangePasswordQuestionAndAnswer(a[0], a[1], a[2], a[3]),
+            ["reset-password"] = a => Membership.Provider.ResetPassword(a[0], At(a, 1)),
+            ["unlock-user"] = a => Membership.Provider.UnlockUser(a[0]),
+            ["get-password"] = a => Membership.Provider.GetPassword(a[0], At(a, 1)),
+            ["users-online"] = a => Membership.Provider.GetNumberOfUsersOnline(),
         };
+
+        private delegate MembershipUserCollection Finder(int pageIndex, int pageSize, out int totalRecords);
 
         public static int Main(string[] args)
         {
@@ -67,13 +87,54 @@ namespace LightLDAP.Example
         {
             if (result is string[] list)
             {
-                foreach (var item in list.OrderBy(s => s))
+                foreach (var item in list.Take(list.Length > 0 && list[0].StartsWith("total=") ? 1 : 0).Concat(list.SkipWhile(l => l.StartsWith("total=")).OrderBy(s => s)))
                     Console.WriteLine(item);
             }
             else
             {
                 Console.WriteLine(result ?? "(null)");
             }
+        }
+
+        private static string At(string[] args, int index) => args.Length > index ? args[index] : null;
+
+        /// <summary>
+        /// A user on one line: name, email, comment, approved, locked out, created, password set,
+        /// locked out since, key.
+        /// </summary>
+        private static string Show(MembershipUser user)
+        {
+            return user == null ? null : string.Join(" | ", user.UserName, user.Email, user.Comment, "approved=" + user.IsApproved, "locked=" + user.IsLockedOut,
+                user.CreationDate.ToString("u"), user.LastPasswordChangedDate.ToString("u"), user.LastLockoutDate.ToString("u"), user.ProviderUserKey);
+        }
+
+        /// <summary>
+        /// Changes email=, comment= and approved= as given.
+        /// </summary>
+        private static MembershipUser Update(MembershipUser user, IEnumerable<string> changes)
+        {
+            foreach (var change in changes.Select(c => c.Split(new[] { '=' }, 2)))
+            {
+                var value = change[1].Length == 0 ? null : change[1];
+                switch (change[0])
+                {
+                    case "email": user.Email = value; break;
+                    case "comment": user.Comment = value; break;
+                    case "approved": user.IsApproved = bool.Parse(value); break;
+                    default: throw new ArgumentException("unknown field " + change[0]);
+                }
+            }
+            return user;
+        }
+
+        /// <summary>
+        /// "total=N" and the users of the page (pageIndex and pageSize, default 0 and 100).
+        /// </summary>
+        private static string[] Page(Finder find, IEnumerable<string> page)
+        {
+            var numbers = page.Select(int.Parse).ToArray();
+            var users = find(numbers.Length > 0 ? numbers[0] : 0, numbers.Length > 1 ? numbers[1] : 100, out var total);
+            return new[] { "total=" + total }.Concat(users.Cast<MembershipUser>().Select(Show)).ToArray();
         }
 
         private static string[] List(string text) => text.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);

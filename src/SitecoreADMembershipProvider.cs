@@ -1076,12 +1076,12 @@ namespace LightLDAP
             var lastLockoutDate = this.settings.DefaultLastLockoutDate;
             if (isLockedOut)
             {
-                lastLockoutDate = DataHelper.GetDateTimeLong(res, LockoutTime);
+                lastLockoutDate = DataHelper.GetDateTimeUtc(res, LockoutTime);
             }
 
             // If password reset is enabled and the password answer lockout has not expired yet, the account is considered locked.
-            var lockoutTimeResult = DataHelper.GetDateTimeLong(res, LockoutTime, false);
-            var failedPasswordAnswerWindowStartResult = DataHelper.GetDateTimeLong(res, this.settings.AttributeMapFailedPasswordAnswerLockoutTime);
+            var lockoutTimeResult = DataHelper.GetDateTimeUtc(res, LockoutTime);
+            var failedPasswordAnswerWindowStartResult = DataHelper.GetDateTimeUtc(res, this.settings.AttributeMapFailedPasswordAnswerLockoutTime);
             // This applies only if reset is enabled and the answer lockout attribute is both
             // mapped and present. An active answer lockout locks the account on its own. If the
             // account is already locked, the later of the two times becomes lastLockoutDate.
@@ -1121,7 +1121,7 @@ namespace LightLDAP
                                                creationDate,
                                                DateTime.MinValue,
                                                DateTime.MinValue,
-                                               DataHelper.GetDateTimeLong(res, PwdLastSet),
+                                               DataHelper.GetDateTimeUtc(res, PwdLastSet),
                                                lastLockoutDate);
         }
 
@@ -1145,7 +1145,8 @@ namespace LightLDAP
             // if this is not an existing user, i.e. a new user, then search for email with any username using *
             var searchUserName = existing ? username : "*";
 
-            var filter = "(&(objectCategory=person)(objectClass=user)({0}={1})({2}={3}))".FormatWith(this.settings.AttributeMapUsername, searchUserName, this.settings.AttributeMapEmail, EscapeHelper.EscapeCharacters(email));
+            // An existing user is left out, so only another user with the email makes it not unique.
+            var filter = ("(&(objectCategory=person)(objectClass=user)" + (existing ? "(!({0}={1}))" : "({0}={1})") + "({2}={3}))").FormatWith(this.settings.AttributeMapUsername, searchUserName, this.settings.AttributeMapEmail, EscapeHelper.EscapeCharacters(email));
             using (var searcher = this.InnerProvider.GetAdSearcher())
             {
                 return searcher.FindOne(this.settings.Root, filter) == null;
@@ -1365,7 +1366,7 @@ namespace LightLDAP
             }
 
             // pageIndex (0-based) * pageSize + pageSize - 1 should not be greater than integer.MaxValue
-            if (((pageIndex * pageSize) + pageSize - 1L) > int.MaxValue)
+            if ((((long)pageIndex * pageSize) + pageSize - 1L) > int.MaxValue)
             {
                 throw new ArgumentException(SR.GetString(SR.PAGE_INVALID), "pageIndex and pageSize");
             }

@@ -606,7 +606,7 @@ namespace LightLDAP
             }
             // This rejects a page whose last zero-based index would pass int.MaxValue. For
             // example, pageIndex 2 and pageSize 10 cover indexes 20 to 29.
-            if ((pageIndex * pageSize) + pageSize - 1L > int.MaxValue)
+            if (((long)pageIndex * pageSize) + pageSize - 1L > int.MaxValue)
             {
                 throw new ArgumentException(SR.GetString(SR.PAGE_UPPER_LIMIT));
             }

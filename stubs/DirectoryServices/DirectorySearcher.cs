@@ -80,7 +80,9 @@ namespace System.DirectoryServices
                 throw new ObjectDisposedException(GetType().Name);
             var root = SearchRoot;
             var session = root.Session;
-            var attributes = PropertiesToLoad.Count == 0 ? null : PropertiesToLoad.Cast<string>().Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+            // A name not given (null or empty) is not asked for.
+            var names = PropertiesToLoad.Cast<string>().Where(n => !string.IsNullOrEmpty(n)).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+            var attributes = names.Length == 0 ? null : names;
             var entries = session.Search(root.Dn, (int)SearchScope, Filter, attributes, PageSize, Sort?.PropertyName, Sort?.Direction == SortDirection.Descending, sizeLimit,
                 ServerTimeLimit.Ticks > 0 ? (int)ServerTimeLimit.TotalSeconds : 0, ClientTimeout.Ticks > 0 ? (int)ClientTimeout.TotalMilliseconds : 0);
             var schema = LdapSchema.Get(session);

@@ -48,12 +48,13 @@ namespace System.DirectoryServices
         public static LdapConnection Open(string server, string user, string password)
         {
             var connection = new LdapConnection();
-            // Its finalizer would write to a socket already closed at exit; closing is explicit.
-            GC.SuppressFinalize(connection);
             var parts = server.Split(':');
             try
             {
                 connection.Connect(parts[0], parts.Length > 1 ? int.Parse(parts[1]) : 389);
+                // Their finalizers would write to a socket already closed at exit; closing is explicit.
+                GC.SuppressFinalize(connection);
+                GC.SuppressFinalize(typeof(LdapConnection).GetField("conn", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(connection));
                 if (!string.IsNullOrEmpty(user))
                     connection.Bind(3, user, password ?? string.Empty);
             }

@@ -43,8 +43,9 @@ start() {
 \tserver services = ldap\\
 \tpid directory = $DIR/run\\
 \tlog file = $DIR/log.%m" "$DIR/etc/smb.conf"
-    # The group the example's pipelines add new accounts to.
+    # The group the example's pipelines add new accounts to, and a lockout after five bad passwords.
     samba-tool group add "LightLDAP Roles" -s "$DIR/etc/smb.conf" >>"$DIR/provision.log" 2>&1
+    samba-tool domain passwordsettings set --account-lockout-threshold=5 -s "$DIR/etc/smb.conf" >>"$DIR/provision.log" 2>&1
   fi
   samba -s "$DIR/etc/smb.conf" -D
   for _ in $(seq 1 90); do

@@ -45,6 +45,13 @@ namespace LightLDAP.Tests
             }
         }
 
+        public static void Set(string name, string attribute, object value)
+        {
+            var entry = new System.DirectoryServices.DirectoryEntry(EntryPath(name), User, Password, AuthenticationTypes.Secure);
+            entry.InvokeSet(attribute, value);
+            entry.CommitChanges();
+        }
+
         public static void AddMember(string group, string member) => new System.DirectoryServices.DirectoryEntry(EntryPath(group), User, Password, AuthenticationTypes.Secure).Invoke("Add", EntryPath(member));
     }
 }

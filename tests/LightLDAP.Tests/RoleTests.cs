@@ -38,14 +38,14 @@ namespace LightLDAP.Tests
                 Dc.Delete(name);
         }
 
-        public static SitecoreADRoleProvider Provider(string password = Dc.Password, string cacheSize = null)
+        public static SitecoreADRoleProvider Provider(string user = Dc.User, string cacheSize = null)
         {
             var provider = new SitecoreADRoleProvider();
             var config = new NameValueCollection
             {
                 ["connectionStringName"] = "LightLDAP",
-                ["username"] = Dc.User,
-                ["password"] = password,
+                ["username"] = user,
+                ["password"] = Dc.Password,
                 ["attributeMapUsername"] = "sAMAccountName",
                 ["useNotification"] = "false",
             };
@@ -70,7 +70,7 @@ namespace LightLDAP.Tests
         public void InitializeBindsTheRootOrLeavesTheProviderInert()
         {
             Assert.NotNull(provider.GetAllRoles());
-            var refused = RoleFixture.Provider("wrong password");
+            var refused = RoleFixture.Provider("nobody@LIGHTLDAP.TEST");
             Assert.Null(refused.GetAllRoles());
             Assert.False(refused.RoleExists(f.Inner));
         }

@@ -1,0 +1,75 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+
+namespace LightLDAP.Tests
+{
+    /// <summary>
+    /// The example program in its standard-input mode, as the host runs the providers: System.Web
+    /// reads the providers from the program's own .exe.config. A changed configuration runs a copy
+    /// of the program in a folder of its own.
+    /// </summary>
+    public sealed class Example : IDisposable
+    {
+        private readonly Process process;
+
+        public Example(Func<string, string> changeConfig = null)
+        {
+            var folder = AppDomain.CurrentDomain.BaseDirectory.Replace(Path.Combine("tests", "LightLDAP.Tests"), "example");
+            if (changeConfig != null)
+            {
+                var copy = Path.Combine(Path.GetTempPath(), Dc.Unique("lightldap-example"));
+                Directory.CreateDirectory(copy);
+                foreach (var file in Directory.GetFiles(folder))
+                    File.Copy(file, Path.Combine(copy, Path.GetFileName(file)));
+                var config = Path.Combine(copy, "LightLDAP.Example.exe.config");
+                File.WriteAllText(config, changeConfig(File.ReadAllText(config)));
+                folder = copy;
+            }
+            process = Process.Start(new ProcessStartInfo("mono", "LightLDAP.Example.exe")
+            {
+                WorkingDirectory = folder,
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            });
+            process.ErrorDataReceived += (s, e) => { };
+            process.BeginErrorReadLine();
+        }
+
+        /// <summary>
+        /// The lines one job printed.
+        /// </summary>
+        public string[] Run(string job)
+        {
+            process.StandardInput.WriteLine(job);
+            process.StandardInput.Flush();
+            var lines = new List<string>();
+            string line;
+            while ((line = process.StandardOutput.ReadLine()) != ".")
+                lines.Add(line ?? throw new InvalidOperationException("The example ended during " + job));
+            return lines.ToArray();
+        }
+
+        /// <summary>
+        /// The one line a job printed.
+        /// </summary>
+        public string One(string job) => Run(job).Single();
+
+        /// <summary>
+        /// The fields of the user that get-user prints: name, email, comment, approved=, locked=,
+        /// created, password set, locked out since, key.
+        /// </summary>
+        public string[] User(string name) => One("get-user " + name).Split(new[] { " | " }, StringSplitOptions.None);
+
+        public void Dispose()
+        {
+            process.StandardInput.Close();
+            if (!process.WaitForExit(20000))
+                process.Kill();
+        }
+    }
+}
