@@ -1,8 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Collections;
+using System.Configuration;
+using System.Globalization;
 using System.Linq;
 using System.Security.Principal;
 using System.Text.RegularExpressions;
+using System.Web.Configuration;
+using System.Web.Profile;
 using System.Web.Security;
 
 namespace LightLDAP.Example
@@ -43,9 +48,87 @@ namespace LightLDAP.Example
             ["unlock-user"] = a => Membership.Provider.UnlockUser(a[0]),
             ["get-password"] = a => Membership.Provider.GetPassword(a[0], At(a, 1)),
             ["users-online"] = a => Membership.Provider.GetNumberOfUsersOnline(),
+
+            ["get-properties"] = a => Properties(a[0], new string[0]),
+            ["set-properties"] = a => Properties(a[0], a.Skip(1)),
+            ["delete-profiles"] = a => Profiles.DeleteProfiles(List(a[0])),
+            ["delete-profile-infos"] = a => Profiles.DeleteProfiles(Infos(List(a[0]))),
+            ["find-profiles"] = a => Page((int i, int s, out int t) => Profiles.FindProfilesByUserName(ProfileAuthenticationOption.All, a[0], i, s, out t), a.Skip(1)),
+            ["all-profiles"] = a => Page((int i, int s, out int t) => Profiles.GetAllProfiles(ProfileAuthenticationOption.All, i, s, out t), a),
+            ["inactive-profiles"] = a => Page((int i, int s, out int t) => Profiles.GetAllInactiveProfiles(ProfileAuthenticationOption.All, Date(a[0]), i, s, out t), a.Skip(1)),
+            ["find-inactive"] = a => Page((int i, int s, out int t) => Profiles.FindInactiveProfilesByUserName(ProfileAuthenticationOption.All, a[0], Date(a[1]), i, s, out t), a.Skip(2)),
+            ["count-inactive"] = a => Profiles.GetNumberOfInactiveProfiles(ProfileAuthenticationOption.All, Date(a[0])),
+            ["delete-inactive"] = a => Profiles.DeleteInactiveProfiles(ProfileAuthenticationOption.All, Date(a[0])),
         };
 
-        private delegate MembershipUserCollection Finder(int pageIndex, int pageSize, out int totalRecords);
+        private delegate ICollection Finder(int pageIndex, int pageSize, out int totalRecords);
+
+        private static ProfileProvider profiles;
+
+        /// <summary>
+        /// The profile provider, once the properties carry their customProviderData as ASP.NET
+        /// gives it to them (Mono's ProfileBase leaves it out).
+        /// </summary>
+        private static ProfileProvider Profiles
+        {
+            get
+            {
+                if (profiles == null)
+                {
+                    var section = (ProfileSection)WebConfigurationManager.GetSection("system.web/profile");
+                    foreach (ProfilePropertySettings settings in section.PropertySettings)
+                    {
+                        if (!string.IsNullOrEmpty(settings.CustomProviderData))
+                            ProfileBase.Properties[settings.Name].Attributes["CustomProviderData"] = settings.CustomProviderData;
+                    }
+                    profiles = ProfileManager.Provider;
+                }
+                return profiles;
+            }
+        }
+
+        /// <summary>
+        /// Loads the user's profile, writes the Name=value changes given ("\n" separates values
+        /// of a multi-valued property) and prints every property as Name=value.
+        /// </summary>
+        private static string[] Properties(string user, IEnumerable<string> changes)
+        {
+            var context = new SettingsContext { ["UserName"] = user, ["IsAuthenticated"] = true };
+            var provider = Profiles;
+            var values = provider.GetPropertyValues(context, AllProperties());
+            var dirty = changes.Select(c => c.Split(new[] { '=' }, 2)).ToList();
+            if (dirty.Count > 0)
+            {
+                foreach (var change in dirty)
+                    values[change[0]].PropertyValue = Convert.ChangeType(change[1].Replace("\\n", "\n"), values[change[0]].Property.PropertyType, CultureInfo.InvariantCulture);
+                provider.SetPropertyValues(context, values);
+                values = provider.GetPropertyValues(context, AllProperties());
+            }
+            return ProfileBase.Properties.Cast<SettingsProperty>()
+                .Select(p => p.Name + "=" + (values[p.Name] != null ? values[p.Name].PropertyValue : p.DefaultValue)?.ToString().Replace("\n", "\\n")).ToArray();
+        }
+
+        /// <summary>
+        /// A new collection each time: GetPropertyValues takes out the properties it serves.
+        /// </summary>
+        private static SettingsPropertyCollection AllProperties()
+        {
+            var properties = new SettingsPropertyCollection();
+            foreach (SettingsProperty property in ProfileBase.Properties)
+                properties.Add(property);
+            return properties;
+        }
+
+        private static ProfileInfoCollection Infos(IEnumerable<string> users)
+        {
+            var infos = new ProfileInfoCollection();
+            foreach (var user in users)
+                infos.Add(new ProfileInfo(user, false, DateTime.Now, DateTime.Now, 0));
+            return infos;
+        }
+
+        private static DateTime Date(string text) => text == "now" ? DateTime.Now : DateTime.Parse(text, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal);
+
 
         public static int Main(string[] args)
         {
@@ -134,7 +217,7 @@ namespace LightLDAP.Example
         {
             var numbers = page.Select(int.Parse).ToArray();
             var users = find(numbers.Length > 0 ? numbers[0] : 0, numbers.Length > 1 ? numbers[1] : 100, out var total);
-            return new[] { "total=" + total }.Concat(users.Cast<MembershipUser>().Select(Show)).ToArray();
+            return new[] { "total=" + total }.Concat(users.Cast<object>().Select(u => u is MembershipUser user ? Show(user) : ((ProfileInfo)u).UserName + " | size=" + ((ProfileInfo)u).Size)).ToArray();
         }
 
         private static string[] List(string text) => text.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);

@@ -149,12 +149,13 @@ namespace System.DirectoryServices
                 properties.Load(attribute.Name, schema.Values(attribute));
         }
 
+        /// <summary>
+        /// The value of a property, an array for several values, null for none.
+        /// </summary>
         public object InvokeGet(string propertyName)
         {
             var values = Properties[propertyName];
-            if (values.Count == 0)
-                throw new COMException("The directory property cannot be found in the cache.", unchecked((int)0x8000500D));
-            return values.Count == 1 ? values[0] : values.Cast<object>().ToArray();
+            return values.Count == 0 ? null : values.Count == 1 ? values[0] : values.Cast<object>().ToArray();
         }
 
         public void InvokeSet(string propertyName, params object[] args)
