@@ -61,6 +61,8 @@ namespace LightLDAP.Notification
             DirectoryNotificationControl notificationControl = new DirectoryNotificationControl();
             notificationControl.IsCritical = true;
             request.Controls.Add(notificationControl);
+            // Deleted entries are reported only to a search that asks to see them.
+            request.Controls.Add(new ShowDeletedControl());
 
             // Each partial result calls AcquireChanges. Completion, whether by timeout or server
             // close, also calls it, and that triggers a reconnect.

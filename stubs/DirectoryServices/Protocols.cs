@@ -93,6 +93,17 @@ namespace System.DirectoryServices.Protocols
         }
     }
 
+    /// <summary>
+    /// Asks the server to include deleted entries.
+    /// </summary>
+    public class ShowDeletedControl : DirectoryControl
+    {
+        public ShowDeletedControl()
+            : base("1.2.840.113556.1.4.417", null, true, true)
+        {
+        }
+    }
+
     public class DirectoryControlCollection : Collection<DirectoryControl>
     {
     }

@@ -48,7 +48,7 @@ namespace Sitecore.Caching
     {
         public static void ClearUserProfileCache(string userName)
         {
-            Log.Info("UserProfileCache cleared for " + userName, typeof(CacheManager));
+            Log.Info("UserProfileCache cleared for " + userName, null);
         }
     }
 }

@@ -15,6 +15,11 @@ namespace LightLDAP.Tests
     {
         private readonly Process process;
 
+        /// <summary>
+        /// What the program wrote to standard error: the host's log.
+        /// </summary>
+        public readonly System.Collections.Concurrent.ConcurrentQueue<string> Log = new System.Collections.Concurrent.ConcurrentQueue<string>();
+
         public Example(Func<string, string> changeConfig = null)
         {
             var folder = AppDomain.CurrentDomain.BaseDirectory.Replace(Path.Combine("tests", "LightLDAP.Tests"), "example");
@@ -36,7 +41,7 @@ namespace LightLDAP.Tests
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
             });
-            process.ErrorDataReceived += (s, e) => { };
+            process.ErrorDataReceived += (s, e) => Log.Enqueue(e.Data);
             process.BeginErrorReadLine();
         }
 
@@ -64,6 +69,21 @@ namespace LightLDAP.Tests
         /// created, password set, locked out since, key.
         /// </summary>
         public string[] User(string name) => One("get-user " + name).Split(new[] { " | " }, StringSplitOptions.None);
+
+        /// <summary>
+        /// Waits up to 30 s for the condition, as a change takes a few seconds to be reported.
+        /// </summary>
+        public static bool Until(Func<bool> condition)
+        {
+            var end = DateTime.UtcNow.AddSeconds(30);
+            while (!condition())
+            {
+                if (DateTime.UtcNow > end)
+                    return false;
+                System.Threading.Thread.Sleep(500);
+            }
+            return true;
+        }
 
         public void Dispose()
         {
