@@ -1,5 +1,4 @@
 using System;
-using System.Security.Principal;
 using System.Web.Security;
 using LightLDAP.Configurations;
 using Sitecore.Caching;

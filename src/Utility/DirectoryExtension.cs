@@ -12,7 +12,7 @@ namespace LightLDAP.Utility
   /// <summary>
   /// Extension helpers that point an IDirectorySearcher at a root and filter, then run one search.
   /// Each call adds to PropertiesToLoad and never clears it, so a searcher reused across calls
-  /// keeps loading earlier attributes too.
+  /// keeps loading earlier attributes too; FindLargeAttributeRange alone asks for one window a time.
   /// </summary>
   public static class DirectoryExtension
   {

@@ -11,7 +11,7 @@ namespace LightLDAP.Tests
 {
     /// <summary>
     /// Three users, and the example with a membership filter that lets only them be found, so the
-    /// inactive-profile jobs touch no other account.
+    /// inactive-profile jobs touch no other account, and LDAP.FindSizeLimit 1.
     /// </summary>
     public class ProfileFixture : IDisposable
     {
@@ -22,7 +22,7 @@ namespace LightLDAP.Tests
         public ProfileFixture()
         {
             Users = Enumerable.Range(0, 3).Select(i => Prefix + i).ToArray();
-            Example = new Example(c => c.Replace("customFilter=\"\"", $"customFilter=\"(sAMAccountName={Prefix}*)\""));
+            Example = new Example(c => c.Replace("customFilter=\"\"", $"customFilter=\"(sAMAccountName={Prefix}*)\"").Replace("\"LDAP.FindSizeLimit\" value=\"-1\"", "\"LDAP.FindSizeLimit\" value=\"1\""));
             foreach (var user in Users)
                 Example.One($"create-user {user} Passw0rd!p1 {user}@profile.test");
         }
@@ -104,6 +104,7 @@ namespace LightLDAP.Tests
         [Fact]
         public void FindProfilesAndAllProfilesPageThroughTheMembershipProvider()
         {
+            Assert.Equal("total=1", f.Example.Run($"find-users-by-name {f.Prefix}* 0 10")[0]);
             var page = f.Example.Run($"find-profiles {f.Prefix}* 0 1");
             Assert.Equal("total=3", page[0]);
             Assert.Contains(page[1], f.Users.Select(u => u + " | size=5"));
