@@ -14,6 +14,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Web.Security;
 using LightLDAP;
+using LightLDAP.Utility;
 using LdapConnection = System.DirectoryServices.Protocols.LdapConnection;
 using AuthType = System.DirectoryServices.Protocols.AuthType;
 
@@ -69,24 +70,24 @@ namespace AdMembership.Platform
         public override void Initialize(string name, NameValueCollection config)
         {
             providerName = name;
-            var path = LightLDAP.Utility.LDAPPathUtil.GetConnectionString(config["connectionStringName"]);
+            var path = LDAPPathUtil.GetConnectionString(config["connectionStringName"]);
             attributeMapUsername = config["attributeMapUsername"] ?? "userPrincipalName";
             attributeMapEmail = config["attributeMapEmail"] ?? "mail";
             attributeMapPasswordQuestion = config["attributeMapPasswordQuestion"];
             attributeMapPasswordAnswer = config["attributeMapPasswordAnswer"];
             usernameIsUPN = attributeMapUsername == "userPrincipalName";
             maxUsernameLength = usernameIsUPN ? 64 : 20;
-            enablePasswordReset = Bool(config["enablePasswordReset"], false);
-            requiresQuestionAndAnswer = Bool(config["requiresQuestionAndAnswer"], false);
-            requiresUniqueEmail = Bool(config["requiresUniqueEmail"], false);
-            minRequiredPasswordLength = Int(config["minRequiredPasswordLength"], 7);
-            minRequiredNonAlphanumericCharacters = Int(config["minRequiredNonalphanumericCharacters"], 1);
+            enablePasswordReset = StringUtil.GetBool(config["enablePasswordReset"], false);
+            requiresQuestionAndAnswer = StringUtil.GetBool(config["requiresQuestionAndAnswer"], false);
+            requiresUniqueEmail = StringUtil.GetBool(config["requiresUniqueEmail"], false);
+            minRequiredPasswordLength = StringUtil.GetIntValue(config["minRequiredPasswordLength"], 7, true, 0);
+            minRequiredNonAlphanumericCharacters = StringUtil.GetIntValue(config["minRequiredNonalphanumericCharacters"], 1, true, 0);
             passwordStrengthRegularExpression = config["passwordStrengthRegularExpression"] ?? string.Empty;
-            maxInvalidPasswordAttempts = Int(config["maxInvalidPasswordAttempts"], 5);
-            passwordAttemptWindow = Int(config["passwordAttemptWindow"], 10);
+            maxInvalidPasswordAttempts = StringUtil.GetIntValue(config["maxInvalidPasswordAttempts"], 5, true, 0);
+            passwordAttemptWindow = StringUtil.GetIntValue(config["passwordAttemptWindow"], 10, true, 0);
             if (requiresQuestionAndAnswer && (attributeMapPasswordQuestion == null || attributeMapPasswordAnswer == null))
                 throw new ProviderException("requiresQuestionAndAnswer needs attributeMapPasswordQuestion and attributeMapPasswordAnswer.");
-            directoryInfo = new DirectoryInformation(path, config["connectionUsername"], config["connectionPassword"], Int(config["clientSearchTimeout"], -1), Int(config["serverSearchTimeout"], -1));
+            directoryInfo = new DirectoryInformation(path, config["connectionUsername"], config["connectionPassword"], StringUtil.GetIntValue(config["clientSearchTimeout"], -1, true, 0), StringUtil.GetIntValue(config["serverSearchTimeout"], -1, true, 0));
             base.Initialize(name, config);
         }
 
@@ -293,10 +294,6 @@ namespace AdMembership.Platform
 
         private static string Escape(string value) => Regex.Replace(value ?? string.Empty, "[\\\\*()\0]", m => "\\" + ((int)m.Value[0]).ToString("x2"));
 
-        private static bool Bool(string value, bool defaultValue) => string.IsNullOrEmpty(value) ? defaultValue : bool.Parse(value);
-
-        private static int Int(string value, int defaultValue) => string.IsNullOrEmpty(value) ? defaultValue : int.Parse(value);
-
         /// <summary>
         /// The connection settings, as the platform keeps them beside the provider.
         /// </summary>
@@ -314,9 +311,8 @@ namespace AdMembership.Platform
 
             public DirectoryInformation(string path, string username, string password, int clientSearchTimeout, int serverSearchTimeout)
             {
-                var rest = path.Substring("LDAP://".Length);
-                server = rest.Substring(0, rest.IndexOf('/'));
-                containerDN = rest.Substring(rest.IndexOf('/') + 1);
+                server = LDAPPathUtil.GetServer(path);
+                containerDN = path.Substring(path.IndexOf('/', "LDAP://".Length) + 1);
                 this.username = username;
                 this.password = password;
                 this.clientSearchTimeout = clientSearchTimeout;

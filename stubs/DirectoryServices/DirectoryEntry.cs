@@ -51,16 +51,7 @@ namespace System.DirectoryServices
 
         internal LdapSession Session => LdapSession.Get(LdapPath.Server(Path), Username, Password);
 
-        internal string Dn
-        {
-            get
-            {
-                var dn = LdapPath.Dn(Path);
-                if (dn.Length == 0)
-                    dn = Session.Read(string.Empty, new[] { "defaultNamingContext" }).getAttribute("defaultNamingContext").StringValue;
-                return dn;
-            }
-        }
+        internal string Dn => LdapPath.Dn(Path);
 
         /// <summary>
         /// The relative name, such as "CN=jdoe".
