@@ -55,7 +55,7 @@ namespace LightLDAP.Tests
             var lines = new List<string>();
             string line;
             while ((line = process.StandardOutput.ReadLine()) != ".")
-                lines.Add(line ?? throw new InvalidOperationException("The example ended during " + job));
+                lines.Add(line ?? throw new InvalidOperationException("The example ended during " + job + ":\n" + string.Join("\n", Log.Reverse().Take(20).Reverse())));
             return lines.ToArray();
         }
 

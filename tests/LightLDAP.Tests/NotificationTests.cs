@@ -28,7 +28,7 @@ namespace LightLDAP.Tests
             example.Run("get-properties " + user);
             Dc.Set(user, "comment", "changed outside");
             Assert.True(Example.Until(() => example.User(user)[2] == "changed outside"));
-            Assert.Contains($"INFO UserProfileCache cleared for ad\\{user}", example.Log);
+            Assert.True(Example.Until(() => example.Log.Contains($"INFO UserProfileCache cleared for ad\\{user}")));
         }
 
         [Fact]
