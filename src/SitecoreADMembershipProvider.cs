@@ -1362,7 +1362,7 @@ namespace LightLDAP
 
             if (pageSize < 1)
             {
-                throw new ArgumentException(SR.PAGE_SIZE_INVALID, "pageSize");
+                throw new ArgumentException(SR.GetString(SR.PAGE_SIZE_INVALID), "pageSize");
             }
 
             // pageIndex (0-based) * pageSize + pageSize - 1 should not be greater than integer.MaxValue

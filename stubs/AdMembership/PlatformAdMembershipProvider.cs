@@ -183,7 +183,8 @@ namespace AdMembership.Platform
         }
 
         /// <summary>
-        /// Sets a generated password; the answer must match when question and answer are required.
+        /// Sets a generated password for a user not locked out; the answer must match when question and
+        /// answer are required.
         /// </summary>
         public override string ResetPassword(string username, string passwordAnswer)
         {
@@ -192,6 +193,8 @@ namespace AdMembership.Platform
             var dn = Dn(username);
             if (dn == null)
                 throw new ProviderException("The user was not found.");
+            if (GetUser(username, false).IsLockedOut)
+                throw new MembershipPasswordException("The user is locked out.");
             var user = directoryInfo.Entry(dn);
             if (requiresQuestionAndAnswer && (string)user.Properties[attributeMapPasswordAnswer].Value != Hash(passwordAnswer ?? string.Empty))
                 throw new MembershipPasswordException("The password answer is wrong.");

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Text;
 using Novell.Directory.Ldap;
 using Novell.Directory.Ldap.Asn1;
-using Novell.Directory.Ldap.Controls;
 
 namespace System.DirectoryServices
 {
@@ -114,7 +113,7 @@ namespace System.DirectoryServices
                     if (pageSize > 0)
                         controls.Add(PagedControl(pageSize, cookie));
                     if (!string.IsNullOrEmpty(sortKey))
-                        controls.Add(new LdapSortControl(new LdapSortKey(sortKey, sortDescending), false));
+                        controls.Add(SortControl(sortKey, sortDescending));
                     var constraints = new LdapSearchConstraints { MaxResults = sizeLimit, ReferralFollowing = false, BatchSize = 0, ServerTimeLimit = serverTimeLimit, TimeLimit = clientTimeLimit };
                     if (controls.Count > 0)
                         constraints.setControls(controls.ToArray());
@@ -151,6 +150,21 @@ namespace System.DirectoryServices
             value.add(new Asn1Integer(pageSize));
             value.add(new Asn1OctetString(cookie));
             return new LdapControl(PagedOid, false, value.getEncoding(new LBEREncoder()));
+        }
+
+        /// <summary>
+        /// The server-side sort control of RFC 2891 for one key; reverseOrder is sent only when
+        /// descending.
+        /// </summary>
+        private static LdapControl SortControl(string sortKey, bool descending)
+        {
+            var key = new Asn1Sequence();
+            key.add(new Asn1OctetString(sortKey));
+            if (descending)
+                key.add(new Asn1Tagged(new Asn1Identifier(Asn1Identifier.CONTEXT, false, 1), new Asn1Boolean(true), false));
+            var value = new Asn1SequenceOf();
+            value.add(key);
+            return new LdapControl("1.2.840.113556.1.4.473", false, value.getEncoding(new LBEREncoder()));
         }
 
         private static sbyte[] PagedCookie(LdapControl[] controls)

@@ -51,7 +51,7 @@ namespace LightLDAP.Tests
         private string[] NewUsers(string prefix, string domain)
         {
             var names = Enumerable.Range(0, 3).Select(i => prefix + i).ToArray();
-            foreach (var name in names)
+            foreach (var name in Enumerable.Reverse(names))
                 fixture.Create(name, Password, name + domain);
             return names;
         }
@@ -155,7 +155,7 @@ namespace LightLDAP.Tests
             Assert.Equal("total=0", example.One("find-users-by-name " + prefix + "(x)"));
             Assert.True(int.Parse(example.Run("all-users 0 1")[0].Substring(6)) >= 3);
             Assert.Contains("page index", example.Run($"find-users-by-name {prefix}* -1 2")[0]);
-            Assert.Contains("PAGE_SIZE_INVALID", example.Run($"find-users-by-name {prefix}* 0 0")[0]);
+            Assert.Equal("error: The page size must be greater than zero.", example.Run($"find-users-by-name {prefix}* 0 0")[0]);
             Assert.Contains("too large", example.Run($"find-users-by-name {prefix}* 2 {int.MaxValue / 2}")[0]);
         }
 
@@ -186,19 +186,21 @@ namespace LightLDAP.Tests
             Assert.Equal("locked=True", found[4]);
             AssertNow(found[7]);
             Assert.Equal("False", example.One($"validate {name} {Password}"));
+            Assert.Equal("error: The user is locked out.", example.One("reset-password " + name));
             Assert.Equal("True", example.One("unlock-user " + name));
             Assert.Equal("locked=False", example.User(name)[4]);
             Assert.Equal("True", example.One($"validate {name} {Password}"));
+            Assert.Equal("True", example.One($"validate {name} {example.One("reset-password " + name)}"));
         }
 
         [Fact]
-        public void SizeLimitsCapSearchesAndTheCustomFilterHidesUsers()
+        public void SizeLimitsCapSortedSearchesAndTheCustomFilterHidesUsers()
         {
             var prefix = Dc.Unique("mts");
             var names = NewUsers(prefix, "@size.test");
             var others = NewUsers(Dc.Unique("mto"), "@size.test");
             Dc.Set(names[0], "description", prefix);
-            using (var limited = new Example(c => c.Replace("\"LDAP.FindSizeLimit\" value=\"-1\"", "\"LDAP.FindSizeLimit\" value=\"2\"").Replace("customFilter=\"\"", $"customFilter=\"(|(description={prefix})(sAMAccountName={others[0].Substring(0, 11)}*))\"")))
+            using (var limited = new Example(c => c.Replace("\"LDAP.FindSizeLimit\" value=\"-1\"", "\"LDAP.FindSizeLimit\" value=\"2\"").Replace("<setting name=\"LDAP.Debug\" value=\"false\" />", "<setting name=\"LDAP.EnableSorting\" value=\"true\" /><setting name=\"LDAP.SortKey\" value=\"sAMAccountName\" />").Replace("customFilter=\"\"", $"customFilter=\"(|(description={prefix})(sAMAccountName={others[0].Substring(0, 11)}*))\"")))
             {
                 Assert.Equal("total=1", limited.Run($"find-users-by-name {prefix}* 0 10")[0]);
                 Assert.Equal(names[0], limited.User(names[0])[0]);
@@ -208,7 +210,8 @@ namespace LightLDAP.Tests
                 Assert.Equal("False", limited.One($"change-password {names[1]} {Password} Passw0rd!m4"));
                 Assert.Equal("False", limited.One("delete-user " + names[1]));
                 Assert.Equal("True", limited.One($"validate {names[0]} {Password}"));
-                Assert.Equal("total=2", limited.Run("find-users-by-name mto* 0 10")[0]);
+                Assert.Equal(new[] { "total=2", others[0], others[1] }, limited.Run("find-users-by-name mto* 0 10").Select(l => l.Split(' ')[0]));
+                Assert.Equal(others[0], limited.Run("find-users-by-name mto* 0 1")[1].Split(' ')[0]);
                 Assert.Equal("total=4", limited.Run("all-users 0 10")[0]);
             }
         }
