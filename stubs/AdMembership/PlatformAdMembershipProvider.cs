@@ -65,7 +65,8 @@ namespace AdMembership.Platform
 
         /// <summary>
         /// Reads the platform provider's attributes and the domain's lockout duration, then hands on
-        /// to AdMembershipProvider, whose platform base rejects the attributes it does not know.
+        /// to AdMembershipProvider for its custom filter; Mono's platform base then throws, as it does
+        /// from every member, and SitecoreADMembershipProvider records the failure.
         /// </summary>
         public override void Initialize(string name, NameValueCollection config)
         {

@@ -4,24 +4,18 @@ namespace System.DirectoryServices.ActiveDirectory
 {
     public enum DirectoryContextType
     {
-        Domain = 0,
-        Forest = 1,
-        DirectoryServer = 2,
-        ConfigurationSet = 3,
-        ApplicationPartition = 4
+        DirectoryServer = 2
     }
 
     public class DirectoryContext
     {
         public DirectoryContext(DirectoryContextType contextType, string name, string username, string password)
         {
-            ContextType = contextType;
             Name = name;
             UserName = username;
             Password = password;
         }
 
-        public DirectoryContextType ContextType { get; }
         public string Name { get; }
         public string UserName { get; }
         public string Password { get; }
@@ -50,19 +44,17 @@ namespace System.DirectoryServices.ActiveDirectory
             var single = schema.IsSingleValued(ldapDisplayName);
             if (single == null)
                 throw new ActiveDirectoryObjectNotFoundException("The attribute " + ldapDisplayName + " is not in the schema.");
-            return new ActiveDirectorySchemaProperty(ldapDisplayName, single.Value);
+            return new ActiveDirectorySchemaProperty(single.Value);
         }
     }
 
     public class ActiveDirectorySchemaProperty
     {
-        internal ActiveDirectorySchemaProperty(string name, bool isSingleValued)
+        internal ActiveDirectorySchemaProperty(bool isSingleValued)
         {
-            Name = name;
             IsSingleValued = isSingleValued;
         }
 
-        public string Name { get; }
         public bool IsSingleValued { get; }
     }
 

@@ -13,17 +13,9 @@ namespace System.DirectoryServices
     [Flags]
     public enum AuthenticationTypes
     {
-        None = 0,
         Secure = 1,
-        Encryption = 2,
-        SecureSocketsLayer = 2,
-        ReadonlyServer = 4,
-        Anonymous = 16,
-        FastBind = 32,
         Signing = 64,
-        Sealing = 128,
-        Delegation = 256,
-        ServerBind = 512
+        Sealing = 128
     }
 
     public class DirectoryEntry : IDisposable
@@ -37,11 +29,6 @@ namespace System.DirectoryServices
             Username = username;
             Password = password;
             AuthenticationType = authenticationType;
-        }
-
-        public DirectoryEntry(string path)
-            : this(path, null, null, AuthenticationTypes.Secure)
-        {
         }
 
         public string Path { get; }
@@ -108,15 +95,6 @@ namespace System.DirectoryServices
         internal DirectoryEntry Child(string dn)
         {
             return new DirectoryEntry(LdapPath.Make(LdapPath.Server(Path), dn), Username, Password, AuthenticationType);
-        }
-
-        /// <summary>
-        /// Reads all attributes again, dropping uncommitted changes.
-        /// </summary>
-        public void RefreshCache()
-        {
-            properties = null;
-            var unused = Properties;
         }
 
         /// <summary>

@@ -103,8 +103,6 @@ namespace System.DirectoryServices
             InnerList.AddRange(results.ToList());
         }
 
-        public SearchResult this[int index] => (SearchResult)InnerList[index];
-
         public void Dispose()
         {
         }

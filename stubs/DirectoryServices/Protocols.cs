@@ -14,37 +14,22 @@ namespace System.DirectoryServices.Protocols
 {
     public enum AuthType
     {
-        Anonymous = 0,
         Basic = 1,
-        Negotiate = 2,
-        Ntlm = 3,
-        Digest = 4,
-        Sicily = 5,
-        Dpa = 6,
-        Msn = 7,
-        External = 8,
-        Kerberos = 9
+        Negotiate = 2
     }
 
     public enum ReferralChasingOptions
     {
-        None = 0,
-        Subordinate = 32,
-        External = 64,
-        All = 96
+        None = 0
     }
 
     public enum PartialResultProcessing
     {
-        NoPartialResultSupport = 0,
-        ReturnPartialResults = 1,
         ReturnPartialResultsAndNotifyCallback = 2
     }
 
     public enum SearchScope
     {
-        Base = 0,
-        OneLevel = 1,
         Subtree = 2
     }
 
@@ -68,18 +53,16 @@ namespace System.DirectoryServices.Protocols
 
     public class DirectoryControl
     {
-        public DirectoryControl(string type, byte[] value, bool isCritical, bool serverSide)
+        public DirectoryControl(string type, byte[] value, bool isCritical)
         {
             Type = type;
             Value = value;
             IsCritical = isCritical;
-            ServerSide = serverSide;
         }
 
         public string Type { get; }
         public byte[] Value { get; }
         public bool IsCritical { get; set; }
-        public bool ServerSide { get; set; }
     }
 
     /// <summary>
@@ -88,7 +71,7 @@ namespace System.DirectoryServices.Protocols
     public class DirectoryNotificationControl : DirectoryControl
     {
         public DirectoryNotificationControl()
-            : base("1.2.840.113556.1.4.528", null, true, true)
+            : base("1.2.840.113556.1.4.528", null, true)
         {
         }
     }
@@ -99,7 +82,7 @@ namespace System.DirectoryServices.Protocols
     public class ShowDeletedControl : DirectoryControl
     {
         public ShowDeletedControl()
-            : base("1.2.840.113556.1.4.417", null, true, true)
+            : base("1.2.840.113556.1.4.417", null, true)
         {
         }
     }
@@ -178,8 +161,6 @@ namespace System.DirectoryServices.Protocols
         /// </summary>
         public DirectoryAttribute this[string attributeName] => (DirectoryAttribute)Dictionary[attributeName.ToLowerInvariant()];
 
-        public ICollection AttributeNames => Dictionary.Keys;
-
         public bool Contains(string attributeName) => Dictionary.Contains(attributeName.ToLowerInvariant());
     }
 
@@ -204,19 +185,14 @@ namespace System.DirectoryServices.Protocols
         {
             InnerList.AddRange(entries.ToList());
         }
-
-        public object this[int index] => InnerList[index];
     }
 
     public class LdapException : Exception
     {
-        public LdapException(int errorCode, string message, Exception inner)
+        public LdapException(string message, Exception inner)
             : base(message, inner)
         {
-            ErrorCode = errorCode;
         }
-
-        public int ErrorCode { get; }
     }
 
     /// <summary>
@@ -272,10 +248,8 @@ namespace System.DirectoryServices.Protocols
         {
             server = identifier.Servers[0];
             this.credential = credential;
-            AuthType = authType;
         }
 
-        public AuthType AuthType { get; set; }
         public bool AutoBind { get; set; } = true;
         public LdapSessionOptions SessionOptions { get; } = new LdapSessionOptions();
 
@@ -302,7 +276,7 @@ namespace System.DirectoryServices.Protocols
                 }
                 catch (DirectoryServicesCOMException ex)
                 {
-                    throw new LdapException(ex.ErrorCode, ex.Message, ex);
+                    throw new LdapException(ex.Message, ex);
                 }
             }
         }
@@ -324,7 +298,7 @@ namespace System.DirectoryServices.Protocols
             }
             catch (Novell.Directory.Ldap.LdapException ex)
             {
-                throw new LdapException(ex.ResultCode, ex.Message, ex);
+                throw new LdapException(ex.Message, ex);
             }
             var result = new LdapAsyncResult(state);
             var deadline = DateTime.UtcNow + requestTimeout;

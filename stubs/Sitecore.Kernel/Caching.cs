@@ -42,7 +42,8 @@ namespace Sitecore.Caching
     }
 
     /// <summary>
-    /// Clears the caches the host keeps per account.
+    /// The host's caches kept per account. This host keeps no profile cache, so a clear is only
+    /// recorded in the log.
     /// </summary>
     public static class CacheManager
     {
@@ -66,11 +67,8 @@ namespace Sitecore.Caching.Generics
 
         public Cache(string name, long maxSize)
         {
-            this.Name = name;
             this.MaxSize = maxSize;
         }
-
-        public string Name { get; }
 
         public long MaxSize { get; }
 
@@ -151,8 +149,6 @@ namespace Sitecore.Caching.Generics
         {
             this.InnerCache = new Cache<TKey>(name, maxSize);
         }
-
-        public string Name => this.InnerCache.Name;
 
         public Cache<TKey> InnerCache { get; }
 

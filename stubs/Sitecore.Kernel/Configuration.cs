@@ -38,11 +38,6 @@ namespace Sitecore.Configuration
             return node?.Attributes?["value"]?.Value ?? defaultValue;
         }
 
-        public static string GetSetting(string name)
-        {
-            return GetSetting(name, string.Empty);
-        }
-
         public static int GetIntSetting(string name, int defaultValue)
         {
             return int.TryParse(GetSetting(name, null), out var value) ? value : defaultValue;

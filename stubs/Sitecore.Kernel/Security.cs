@@ -7,14 +7,7 @@ namespace Sitecore.Security.Accounts
 {
     public class MembershipUserWrapper : MembershipUser
     {
-        public MembershipUserWrapper(MembershipUser innerUser)
-        {
-            this.InnerUser = innerUser;
-        }
-
         public MembershipUser InnerUser { get; }
-
-        public override string UserName => this.InnerUser.UserName;
     }
 }
 
@@ -22,20 +15,13 @@ namespace Sitecore.Security.Domains
 {
     public class Domain
     {
-        private Domain(string name)
-        {
-            this.Name = name;
-        }
-
-        public string Name { get; }
-
         /// <summary>
         /// The configured domain of that name, or null.
         /// </summary>
         public static Domain GetDomain(string name)
         {
             var node = ConfigReader.GetConfigNode("domains/domain[@name='" + name + "']");
-            return node == null ? null : new Domain(name);
+            return node == null ? null : new Domain();
         }
     }
 }

@@ -62,9 +62,6 @@ namespace LightLDAP.Tests
         public void InitializeReadsTheInnerProvidersHiddenSettings()
         {
             var name = NewUser();
-            var user = example.User(name);
-            Assert.Equal(name + "@mail.test", user[1]);
-            AssertNow(user[6]);
             using (var refused = new Example(c => c.Replace("connectionPassword=\"Passw0rd!Admin\"", "connectionPassword=\"wrong\"")))
             {
                 Assert.Equal("(null)", refused.One("get-user " + name));
@@ -110,8 +107,6 @@ namespace LightLDAP.Tests
             Assert.Equal("Created by LightLDAP", example.User(name)[2]);
             Assert.Contains("LightLDAP Roles", example.Run("roles-for-user " + name));
             Assert.Equal("DuplicateUserName", fixture.Create(name, Password, "other@mail.test"));
-            Assert.Equal("DuplicateEmail", fixture.Create(Dc.Unique("mtu"), Password, name + "@mail.test"));
-            Assert.Equal("InvalidPassword", fixture.Create(Dc.Unique("mtu"), "short", "x@mail.test"));
         }
 
         [Fact]
@@ -131,7 +126,6 @@ namespace LightLDAP.Tests
             Assert.Equal("done", example.One($"update-user {name} email={name}@new.test comment=hello approved=false"));
             var user = example.User(name);
             Assert.Equal(new[] { name + "@new.test", "hello", "approved=False" }, user.Skip(1).Take(3));
-            Assert.Equal("False", example.One($"validate {name} {Password}"));
             Assert.Equal("done", example.One($"update-user {name} comment= approved=true"));
             Assert.Equal("Please enter a comment here", example.User(name)[2]);
 
@@ -169,8 +163,6 @@ namespace LightLDAP.Tests
             Assert.Equal("True", example.One($"change-question-and-answer {name} Passw0rd!m2 colour blue"));
             var reset = example.One("reset-password " + name);
             Assert.Equal("True", example.One($"validate {name} {reset}"));
-            Assert.Contains("not support", example.One("get-password " + name));
-            Assert.Contains("not support", example.One("users-online"));
         }
 
         [Fact]

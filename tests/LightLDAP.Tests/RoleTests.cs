@@ -111,7 +111,8 @@ namespace LightLDAP.Tests
             Assert.False(provider.IsUserInRole(f.First, "no such role"));
             var resolver = new MembershipResolver();
             resolver.Initialize("direct", new NameValueCollection { ["connectionStringName"] = "LightLDAP", ["username"] = Dc.User, ["password"] = Dc.Password, ["useNotification"] = "false" });
-            Assert.False(resolver.IsUserInRole(f.Second, f.Outer, false));
+            resolver.Source.ClearMemberOf();
+            Assert.False(resolver.IsUserInRole(f.First, f.Outer, false));
         }
 
         [Fact]

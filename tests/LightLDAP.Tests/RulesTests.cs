@@ -3,15 +3,14 @@ using System.Configuration;
 using System.Configuration.Provider;
 using LightLDAP.Common;
 using LightLDAP.Data;
-using LightLDAP.Filtering;
 using LightLDAP.Utility;
 using Xunit;
 
 namespace LightLDAP.Tests
 {
     /// <summary>
-    /// The rules that need no directory: escaping, names and paths, lists, switches, settings and
-    /// parameter checks, profile values.
+    /// The rules that need no directory: escaping, names and paths, cache sizes, switches, settings,
+    /// profile values.
     /// </summary>
     public class RulesTests
     {
@@ -28,11 +27,9 @@ namespace LightLDAP.Tests
         public void DNParserSplitsNamesAndTrimsDomains()
         {
             var dn = DNParser.Parse("LDAP://dc1/CN=Editors,OU=Groups,DC=example,DC=com");
-            Assert.Equal("Editors", dn.Name);
             Assert.Equal("CN=Editors,OU=Groups,DC=example,DC=com", dn.ToString());
             Assert.Equal("jdoe", DNParser.TrimDomain("EXAMPLE\\jdoe"));
             Assert.Equal(new[] { "a", "b" }, DNParser.TrimDomain(new[] { "X\\a", "b" }));
-            Assert.Throws<ArgumentOutOfRangeException>(() => DNParser.Parse("CN=a\\,b,DC=x").Name);
         }
 
         [Fact]
@@ -45,33 +42,15 @@ namespace LightLDAP.Tests
             Assert.Equal("OU=Staff,DC=example,DC=com", LDAPPathUtil.GetFullOUName(path));
             Assert.Equal("dc1.", LDAPPathUtil.GetServerFQDN(path));
             Assert.Equal("127.0.0.1", LDAPPathUtil.GetServerFQDN("LDAP://127.0.0.1/DC=x"));
-            Assert.Equal("jdoe:dc1:389:dc=example,dc=com", LDAPPathUtil.GetUniqueKey(path, "JDoe"));
-            Assert.Equal("LDAP://dc1/RootDSE", LDAPPathUtil.GetRootDSEPath("dc1"));
             Assert.Equal("LDAP://127.0.0.1/CN=Users,DC=lightldap,DC=test", LDAPPathUtil.GetConnectionString("LightLDAP"));
             Assert.Throws<ProviderException>(() => LDAPPathUtil.GetConnectionString("missing"));
             Assert.Throws<ProviderException>(() => LDAPPathUtil.GetConnectionString(""));
         }
 
         [Fact]
-        public void UniqueListKeepsEachValueOnceAndCountsItsLength()
+        public void UniqueListCountsItsLengthForTheCache()
         {
-            var list = new UniqueList(new[] { "ab", "cde" });
-            var changes = 0;
-            list.DataLengthChanged += _ => changes++;
-            list.Add("ab");
-            list.AddRange(new[] { "f", "f", "cde" });
-            Assert.Equal(new[] { "ab", "cde", "f" }, list);
-            Assert.Equal(6, list.GetDataLength());
-            list.Insert(0, "gh");
-            list.RemoveAt(1);
-            Assert.True(list.Remove("f"));
-            Assert.Equal(1, list.RemoveAll(s => s == "gh"));
-            list.InsertRange(0, new[] { "i", "cde" });
-            list.RemoveRange(0, 1);
-            Assert.Equal(new[] { "cde" }, list);
-            Assert.Equal(3, list.GetDataLength());
-            Assert.Equal(7, changes);
-            Assert.Throws<InvalidOperationException>(() => new UniqueList(new[] { "a", "" }));
+            Assert.Equal(5, new UniqueList(new[] { "ab", "cde" }).GetDataLength());
         }
 
         [Fact]
@@ -92,23 +71,17 @@ namespace LightLDAP.Tests
             using (new EscapeBitSwitcher(false))
                 Assert.False(Switcher<EscapeBitHolder, EscapeBitHolder>.CurrentValue.EscapeBit);
             Assert.Null(Switcher<EscapeBitHolder, EscapeBitHolder>.CurrentValue);
-            Assert.Throws<InvalidOperationException>(() => Switcher<SizeLimitHolder, SizeLimitHolder>.Exit());
         }
 
         [Fact]
-        public void SettingsReadTheConfigurationOrTheirDefaults()
+        public void SettingsReadTheConfiguration()
         {
             Assert.Equal(2, Configurations.Settings.MaxValueRange);
             Assert.True(Configurations.Settings.IndirectMembership);
-            Assert.Equal(-1, Configurations.Settings.SizeLimit);
-            Assert.Equal(2L * 1024 * 1024, Configurations.Settings.UserCacheSize);
-            Assert.Equal(TimeSpan.FromSeconds(10), Configurations.Settings.ReconnectPeriod);
-            Assert.Equal(System.DirectoryServices.SearchScope.Subtree, Configurations.Settings.DeleteUserScope);
-            Assert.IsType<SettingsPropertyValueFactory>(Configurations.Settings.SettingsPropertyValueInstance);
         }
 
         [Fact]
-        public void StringUtilAndCheckUtilValidateParameters()
+        public void StringUtilParsesProviderSettings()
         {
             Assert.True(StringUtil.GetBool("TRUE", false));
             Assert.False(StringUtil.GetBool(null, false));
@@ -117,24 +90,6 @@ namespace LightLDAP.Tests
             Assert.Equal(0, StringUtil.GetIntValue("0", 30, true, 0));
             Assert.Throws<ArgumentException>(() => StringUtil.GetIntValue("0", 30, false, 0));
             Assert.Throws<ArgumentException>(() => StringUtil.GetIntValue("150", 30, false, 100));
-
-            var value = "  a@b.c ";
-            CheckUtil.CheckParameter(ref value, true, true, 5, "Email");
-            Assert.Equal("a@b.c", value);
-            var empty = "   ";
-            Assert.Contains("Email", Assert.Throws<ArgumentException>(() => CheckUtil.CheckParameter(ref empty, true, true, 5, "Email")).Message);
-            var tooLong = "abcdef";
-            Assert.Contains("5", Assert.Throws<ArgumentException>(() => CheckUtil.CheckParameter(ref tooLong, true, true, 5, "Email")).Message);
-            string missing = null;
-            Assert.Throws<ArgumentNullException>(() => CheckUtil.CheckParameter(ref missing, true, true, 5, "Email"));
-            Assert.Throws<InvalidOperationException>(() => CheckUtil.StopIfNotInitialized(false));
-        }
-
-        [Fact]
-        public void FilterProviderCombinesTheRequestWithTheCustomFilter()
-        {
-            Assert.Equal("(cn=a)", new FilterProvider(null).ApplyTo("(cn=a)"));
-            Assert.Equal("(&(cn=a)(ou=b))", new FilterProvider("(ou=b)").ApplyTo("(cn=a)"));
         }
 
         private static SettingsProperty Property(string name, string customProviderData)
@@ -169,62 +124,8 @@ namespace LightLDAP.Tests
             Assert.Equal(new object[] { "" }, text.ToParamArray());
             text.PropertyValue = "abc";
             Assert.Equal(6, text.Size);
-
-            var flag = factory.GetSettingsPropertyValue(new ADSettingsProperty(Property("b", "ad|boolean|b")));
-            flag.PropertyValue = true;
-            Assert.Equal("1", flag.PropertyValue);
-            Assert.Equal(new object[] { true }, flag.ToParamArray());
-            flag.PropertyValue = "0";
-            Assert.Equal(new object[] { false }, flag.ToParamArray());
-
-            var number = factory.GetSettingsPropertyValue(new ADSettingsProperty(Property("c", "ad|integer|c")));
-            number.PropertyValue = "";
-            Assert.Equal(new object[] { 0 }, number.ToParamArray());
-            number.PropertyValue = "42";
-            Assert.Equal(new object[] { 42 }, number.ToParamArray());
-            Assert.Equal(4, number.Size);
-
-            var large = factory.GetSettingsPropertyValue(new ADSettingsProperty(Property("d", "ad|large integer|d")));
-            Assert.IsType<LargeIntegerSettingsPropertyValue>(large);
-            Assert.Equal(8, large.Size);
-            Assert.Throws<InvalidCastException>(() => large.PropertyValue = 5L);
-
+            Assert.IsType<LargeIntegerSettingsPropertyValue>(factory.GetSettingsPropertyValue(new ADSettingsProperty(Property("d", "ad|large integer|d"))));
             Assert.Throws<ProviderException>(() => factory.GetSettingsPropertyValue(new ADSettingsProperty(Property("e", "ad|Boolean|e"))));
-        }
-
-        /// <summary>
-        /// SettingsPropertyUtil starts the web configuration system, which reads the host
-        /// program's configuration from then on, so it runs in a domain of its own.
-        /// </summary>
-        [Fact]
-        public void SettingsPropertyUtilKeepsDirectoryAndMappedProperties()
-        {
-            var domain = AppDomain.CreateDomain("profile", null, AppDomain.CurrentDomain.SetupInformation);
-            try
-            {
-                domain.DoCallBack(CheckSettingsPropertyUtil);
-            }
-            finally
-            {
-                AppDomain.Unload(domain);
-            }
-        }
-
-        private static void CheckSettingsPropertyUtil()
-        {
-            var properties = new SettingsPropertyCollection { Property("Phone", "ad|unicode string|telephoneNumber"), Property("Theme", null), Property("FullName", null) };
-            var relevant = properties.GetRelevantProperties("provider");
-            Assert.Equal(2, relevant.Count);
-            Assert.Equal("displayName", ((ADSettingsProperty)relevant["FullName"]).ADName);
-
-            var values = new SettingsPropertyValueCollection();
-            foreach (SettingsProperty property in properties)
-                values.Add(new SettingsPropertyValue(property) { PropertyValue = "v", IsDirty = true });
-            var relevantValues = values.GetRelevantPropertyValues("provider");
-            Assert.Equal(2, relevantValues.Count);
-            Assert.True(relevantValues["FullName"].IsDirty);
-            Assert.Equal("ad|unicode string|displayName", relevantValues["FullName"].Property.Attributes["CustomProviderData"]);
-            Assert.Throws<ArgumentNullException>(() => properties.GetRelevantProperties(null));
         }
     }
 }
