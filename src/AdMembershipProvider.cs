@@ -36,8 +36,9 @@ namespace LightLDAP
     public override void Initialize(string name, NameValueCollection config)
     {
       // The filter provider is built before base.Initialize, which may remove recognized keys from
-      // config.
+      // config. The key is then removed, as base.Initialize rejects attributes it does not know.
       customFilterProvider = new FilterProvider(config["customFilter"]);
+      config.Remove("customFilter");
 
       base.Initialize(name, config);
     }

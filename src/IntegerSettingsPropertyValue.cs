@@ -11,7 +11,7 @@ namespace LightLDAP {
             if (PropertyValue is int) {
                 return new object[] { (int)PropertyValue };
             } else {
-                if (PropertyValue is string && string.IsNullOrEmpty((string)PropertyValue)) {
+                if (PropertyValue == null || PropertyValue is string && string.IsNullOrEmpty((string)PropertyValue)) {
                     return new object[] { 0 };
                 } else {
                     return new object[] { int.Parse((string)PropertyValue) };

@@ -225,8 +225,9 @@ namespace LightLDAP
         /// <param name="username">The username.</param>
         /// <param name="roleName">Name of the role.</param>
         /// <param name="assumeIndirectMembership">True if indirect membership</param>
+        /// <param name="visited">The groups already walked, so groups nested in a cycle are walked once</param>
         /// <returns></returns>
-        public bool IsUserInRole(string username, string roleName, bool assumeIndirectMembership)
+        public bool IsUserInRole(string username, string roleName, bool assumeIndirectMembership, HashSet<string> visited = null)
         {
             // A cached answer, true or false, is returned as is; only when the cache has no entry
             // is the directory queried. The result of the query is not written back here.
@@ -289,6 +290,7 @@ namespace LightLDAP
                 }
                 if (parentRoles != null)
                 {
+                    visited = visited ?? new HashSet<string>(StringComparer.OrdinalIgnoreCase) { roleName };
                     foreach (ISearchResult parentRole in parentRoles)
                     {
                         var pr = DNParser.Parse(parentRole.Path);
@@ -300,8 +302,8 @@ namespace LightLDAP
                         
                         // Recurses through each group that is itself a member of this one, always
                         // with indirect membership on. The first positive answer stops the walk; a
-                        // nested group yielding an empty name is skipped.
-                        if (!string.IsNullOrEmpty(parentName) && this.IsUserInRole(username, parentName, true))
+                        // nested group yielding an empty name or already walked is skipped.
+                        if (!string.IsNullOrEmpty(parentName) && visited.Add(parentName) && this.IsUserInRole(username, parentName, true, visited))
                         {
                             return true;
                         }
@@ -392,11 +394,18 @@ namespace LightLDAP
             return result.Distinct().Where(s => !string.IsNullOrEmpty(s));
         }
 
-        private IEnumerable<string> GetUserMembership(IEnumerable<string> roleNames)
+        private IEnumerable<string> GetUserMembership(IEnumerable<string> roleNames, HashSet<string> visited = null)
         {
             var roles = new List<string>();
+            visited = visited ?? new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (string roleName in roleNames)
             {
+                // A group already walked is skipped, so groups nested in a cycle end the walk.
+                if (!visited.Add(roleName))
+                {
+                    continue;
+                }
+
                 string filter = "(&(objectCategory=group)({0}={1}))".FormatWith(ObjectAttribute.SAMAccountName, EscapeHelper.EscapeCharacters(roleName));
                 ISearchResult row;
                 using (var searcher = this.GetAdSearcher())
@@ -416,8 +425,9 @@ namespace LightLDAP
                    
                     roles.AddRange(sequence);
                     // Recurses into the parents of the groups just found until a group has no
-                    // memberOf; the result is deduplicated only at the end of each level.
-                    roles.AddRange(this.GetUserMembership(sequence));
+                    // memberOf or was walked already; the result is deduplicated only at the end of
+                    // each level.
+                    roles.AddRange(this.GetUserMembership(sequence, visited));
                 }
             }
 

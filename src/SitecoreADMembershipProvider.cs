@@ -670,8 +670,9 @@ namespace LightLDAP
                         // throwing.
                         this.initialized = true;
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        Sitecore.Diagnostics.Log.Error("The AD membership provider couldn't be initialized: " + ex.Message, ex, this);
                     }
 
                     // Call base initialize after admembershipprovider because we need application name first
@@ -888,7 +889,7 @@ namespace LightLDAP
         /// </summary>
         private bool ValidateGlobalFilter(string userName)
         {
-            return string.IsNullOrEmpty(this.InnerProvider.GetAdSearcher().FilterProvider.CustomFilter) || (!string.IsNullOrEmpty(userName) && this.GetUserEntryByUserName(userName, false) != null);
+            return !this.HasCustomFilter() || (!string.IsNullOrEmpty(userName) && Found(this.GetUserEntryByUserName(userName, false)));
         }
 
         /// <summary>
@@ -896,7 +897,29 @@ namespace LightLDAP
         /// </summary>
         private bool ValidateGlobalFilterWithEmail(string email)
         {
-            return string.IsNullOrEmpty(this.InnerProvider.GetAdSearcher().FilterProvider.CustomFilter) || (!string.IsNullOrEmpty(email) && this.GetUserEntryByEmail(email) != null);
+            return !this.HasCustomFilter() || (!string.IsNullOrEmpty(email) && Found(this.GetUserEntryByEmail(email)));
+        }
+
+        /// <summary>
+        /// Whether the inner provider's searchers carry a custom filter.
+        /// </summary>
+        private bool HasCustomFilter()
+        {
+            using (var searcher = this.InnerProvider.GetAdSearcher())
+            {
+                return !string.IsNullOrEmpty(searcher.FilterProvider.CustomFilter);
+            }
+        }
+
+        /// <summary>
+        /// Whether a user entry was found; the entry is disposed.
+        /// </summary>
+        private static bool Found(IDirectoryEntry userEntry)
+        {
+            using (userEntry)
+            {
+                return userEntry != null;
+            }
         }
 
         private MembershipUserCollection FindUsers(string filter, string sortKey, int pageIndex, int pageSize, out int totalRecords, bool narrowSearch)
@@ -969,8 +992,10 @@ namespace LightLDAP
                             }
                         }
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        Sitecore.Diagnostics.Log.Error("AD:", ex, this);
+                        throw;
                     }
 
                     totalRecords = index;

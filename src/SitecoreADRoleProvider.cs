@@ -52,6 +52,11 @@ namespace LightLDAP
     /// </summary>
     private RolesCache cache;
 
+    /// <summary>
+    /// Value indicating whether GetAllRoles has loaded every role into the cache.
+    /// </summary>
+    private bool allRolesCached;
+
     #endregion Fields
 
     public override string ApplicationName { get; set; }
@@ -235,11 +240,11 @@ namespace LightLDAP
         return null;
       }
 
-      // A non-empty cache is returned as it is. The directory is searched only when the cache is
-      // empty, for example right after start-up or when no role has been cached yet.
+      // A non-empty cache is returned as it is once it has been loaded in full. The directory is
+      // searched when the cache is empty or holds only roles created or reported before that load.
       var role = this.GetRoles();
 
-      if (role.Length > 0)
+      if (this.allRolesCached && role.Length > 0)
       {
         return role;
       }
@@ -267,6 +272,7 @@ namespace LightLDAP
           }
 
           ConditionLog.Debug(SR.GetString(SR.ROLES_FOUND), this.cache.InnerCache.Count);
+          this.allRolesCached = true;
           // The result is read back from the cache, so entries evicted during the loop because of
           // the size limit are missing from it.
           return this.GetRoles();
@@ -504,8 +510,11 @@ namespace LightLDAP
 
           ConditionLog.Debug(SR.GetString(SR.DELETE_ROLE_START), roleName);
 
-          var roleEntry = results.GetDirectoryEntry();
-          roleEntry.Parent.Children.Remove(roleEntry);
+          using (var roleEntry = results.GetDirectoryEntry())
+          using (var parent = roleEntry.Parent)
+          {
+            parent.Children.Remove(roleEntry);
+          }
 
           // Both the membership cache and the role cache are cleared, so neither keeps returning
           // the deleted role.
@@ -757,9 +766,12 @@ namespace LightLDAP
 
         // A user is looked up by the resolver's AttributeMapRoleName attribute, the same attribute
         // used later in the member filter and in the listDone keys.
-        if (!this.resolver.GetAdSearcher().IsUserExists(this.resolver.Root, sAMAccountName, this.resolver.AttributeMapRoleName))
+        using (var searcher = this.resolver.GetAdSearcher())
         {
-          throw new ProviderException(SR.GetString(SR.USER_NOT_FOUND, sAMAccountName));
+          if (!searcher.IsUserExists(this.resolver.Root, sAMAccountName, this.resolver.AttributeMapRoleName))
+          {
+            throw new ProviderException(SR.GetString(SR.USER_NOT_FOUND, sAMAccountName));
+          }
         }
 
         // for remove operations, all USERS should exist in all ROLES

@@ -173,11 +173,11 @@ namespace LightLDAP.Notification
 
         /// <summary>
         /// Retries without limit, waiting ReconnectPeriod between attempts. It blocks the callback
-        /// thread until a bind succeeds.
+        /// thread until a bind succeeds or the provider is disposed.
         /// </summary>
         private void Reconnect()
         {
-            while (true)
+            while (!this.isDisposed)
             {
                 try
                 {

@@ -25,9 +25,13 @@ namespace LightLDAP.Utility
     {
       if (checkForNull)
       {
-        // When checkForNull is false and param is null, the Trim below still throws a
-        // NullReferenceException.
         Assert.ArgumentNotNull(param, paramName);
+      }
+
+      // When checkForNull is false, a null param is accepted as it is.
+      if (param == null)
+      {
+        return;
       }
 
       // The trimmed value is written back through ref, so callers receive it without its

@@ -66,6 +66,7 @@ namespace LightLDAP.Tests
             {
                 Assert.Equal("(null)", refused.One("get-user " + name));
                 Assert.Equal("False", refused.One($"validate {name} {Password}"));
+                Assert.True(Example.Until(() => refused.Log.Any(l => l != null && l.Contains("couldn't be initialized"))));
             }
         }
 
@@ -133,6 +134,11 @@ namespace LightLDAP.Tests
             Assert.Contains("256", example.Run($"update-user {name} email={new string('e', 250)}@mail.test")[0]);
             Assert.Contains("1024", example.Run($"update-user {name} comment={new string('c', 1025)}")[0]);
             Assert.Equal(name + "@new.test", example.User(name)[1]);
+            using (var optional = new Example(c => c.Replace("requiresUniqueEmail=\"true\"", "requiresUniqueEmail=\"false\"")))
+            {
+                Assert.Equal("done", optional.One($"update-user {name} email="));
+                Assert.Equal("", optional.User(name)[1]);
+            }
         }
 
         [Fact]

@@ -10,8 +10,8 @@ using Xunit;
 namespace LightLDAP.Tests
 {
     /// <summary>
-    /// Two users and three groups: first is a direct member of Inner, Inner of Outer; Empty has no
-    /// members. Both users have Domain Users as primary group.
+    /// Two users and three groups: first is a direct member of Inner, Inner of Outer and Outer of
+    /// Inner, a cycle; Empty has no members. Both users have Domain Users as primary group.
     /// </summary>
     public class RoleFixture : IDisposable
     {
@@ -30,6 +30,7 @@ namespace LightLDAP.Tests
             Dc.Create("group", Empty);
             Dc.AddMember(Inner, First);
             Dc.AddMember(Outer, Inner);
+            Dc.AddMember(Inner, Outer);
         }
 
         public void Dispose()
@@ -87,16 +88,19 @@ namespace LightLDAP.Tests
         public void GetAllRolesServesTheCacheAndSize0TheDirectory()
         {
             var cached = RoleFixture.Provider();
-            Assert.Contains(f.Outer, cached.GetAllRoles());
+            var created = Dc.Unique("rtn");
             var late = Dc.Unique("rtl");
-            Dc.Create("group", late);
             try
             {
+                cached.CreateRole(created);
+                Assert.Contains(f.Outer, cached.GetAllRoles());
+                Dc.Create("group", late);
                 Assert.DoesNotContain(late, cached.GetAllRoles());
                 Assert.Contains(late, RoleFixture.Provider(cacheSize: "0").GetAllRoles());
             }
             finally
             {
+                Dc.Delete(created);
                 Dc.Delete(late);
             }
         }

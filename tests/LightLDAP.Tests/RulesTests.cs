@@ -124,6 +124,9 @@ namespace LightLDAP.Tests
             Assert.Equal(new object[] { "" }, text.ToParamArray());
             text.PropertyValue = "abc";
             Assert.Equal(6, text.Size);
+            var number = factory.GetSettingsPropertyValue(new ADSettingsProperty(Property("n", "ad|integer|n")));
+            number.PropertyValue = null;
+            Assert.Equal(new object[] { 0 }, number.ToParamArray());
             Assert.IsType<LargeIntegerSettingsPropertyValue>(factory.GetSettingsPropertyValue(new ADSettingsProperty(Property("d", "ad|large integer|d"))));
             Assert.Throws<ProviderException>(() => factory.GetSettingsPropertyValue(new ADSettingsProperty(Property("e", "ad|Boolean|e"))));
         }

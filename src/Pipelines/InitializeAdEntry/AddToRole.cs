@@ -24,11 +24,13 @@ namespace LightLDAP.Pipelines.InitializeAdEntry
       // is not found, because calling Invoke on a null group throws and the catch handles it.
       try
       {
-        DirectoryEntry role = this.GetRole(args.Root);
-        // The group's "Add" method takes the path of the new member, and nothing is saved until
-        // CommitChanges.
-        role.Invoke("Add", (object) args.DirectoryEntry.Path);
-        role.CommitChanges();
+        using (DirectoryEntry role = this.GetRole(args.Root))
+        {
+          // The group's "Add" method takes the path of the new member, and nothing is saved until
+          // CommitChanges.
+          role.Invoke("Add", (object) args.DirectoryEntry.Path);
+          role.CommitChanges();
+        }
       }
       catch (Exception ex)
       {
@@ -42,8 +44,7 @@ namespace LightLDAP.Pipelines.InitializeAdEntry
     /// </summary>
     private DirectoryEntry GetRole(DirectoryEntry root)
     {
-      // The searcher is disposed after use, but the entry returned from it stays open and is not
-      // disposed here.
+      // The searcher is disposed after use; the entry returned from it is disposed by the caller.
       using (DirectorySearcher directorySearcher = new DirectorySearcher(root))
       {
         directorySearcher.Filter = "(&(objectCategory=group)({0}={1}))".FormatWith((object) ObjectAttribute.SAMAccountName, (object) EscapeHelper.EscapeCharacters(this.RoleName));
