@@ -30,7 +30,7 @@ namespace LightLDAP.Utility
       searcher.PageSize = 512;
       foreach (string attribute in attributes)
         searcher.PropertiesToLoad.Add(attribute);
-      return searcher.FindAll() ?? null;
+      return searcher.FindAll();
     }
 
     public static ISearchResult FindOne(this IDirectorySearcher searcher, IDirectoryEntry root, string filter)
@@ -47,10 +47,10 @@ namespace LightLDAP.Utility
     {
       // Loads no extra attributes, because only the entry itself is wanted and it is bound from
       // the result.
-      ISearchResult directoryEntry = searcher.FindOne(root, filter, new string[0], scope);
-      if (directoryEntry == null)
+      ISearchResult result = searcher.FindOne(root, filter, new string[0], scope);
+      if (result == null)
         return null;
-      return directoryEntry.GetDirectoryEntry();
+      return result.GetDirectoryEntry();
     }
 
     public static ISearchResult FindOne(this IDirectorySearcher searcher, IDirectoryEntry root, string filter, params string[] attributes)
@@ -65,10 +65,7 @@ namespace LightLDAP.Utility
       searcher.SearchScope = scope;
       foreach (string attribute in attributes)
         searcher.PropertiesToLoad.Add(attribute);
-      ISearchResult one = searcher.FindOne();
-      if (one != null)
-        return one;
-      return null;
+      return searcher.FindOne();
     }
 
     /// <summary>
@@ -78,40 +75,40 @@ namespace LightLDAP.Utility
     /// </summary>
     public static IEnumerable<object> FindLargeAttributeRange(this IDirectorySearcher searcher, IDirectoryEntry root, string filter, string attribute)
     {
-      List<object> objectList = new List<object>();
-      int num1 = 0;
-      int num2 = Settings.MaxValueRange - 1;
-      object[] values = (object[])null;
+      List<object> allValues = new List<object>();
+      int low = 0;
+      int high = Settings.MaxValueRange - 1;
+      object[] values = null;
       do
       {
-        string str1 = "{0};range={1}-{2}".FormatWith((object)attribute, (object)num1, (object)num2);
+        string rangeName = "{0};range={1}-{2}".FormatWith(attribute, low, high);
         // Only this window is asked for: a server answers just one range of an attribute per search.
         searcher.PropertiesToLoad.Clear();
-        ISearchResult oneResult = searcher.FindOne(root, filter, new string[1]
+        ISearchResult result = searcher.FindOne(root, filter, new string[1]
         {
-          str1
+          rangeName
         });
-        if (oneResult == null)
-          return (IEnumerable<object>)null;
+        if (result == null)
+          return null;
         // On the last window the server names the attribute "attr;range=low-*" instead of the
         // requested bounds, so that name is checked first; finding values under it means
         // everything has been read.
-        string str2 = "{0};range={1}-*".FormatWith((object)attribute, (object)num1);
-        values = DataHelper.GetValues(oneResult, str2);
+        string lastRangeName = "{0};range={1}-*".FormatWith(attribute, low);
+        values = DataHelper.GetValues(result, lastRangeName);
         if (values.Length != 0)
         {
-          objectList.AddRange((IEnumerable<object>)values);
-          return (IEnumerable<object>)objectList;
+          allValues.AddRange(values);
+          return allValues;
         }
         // This is not the last window, so the values come back under the exact name that was
         // requested.
-        values = DataHelper.GetValues(oneResult, str1);
-        objectList.AddRange((IEnumerable<object>)values);
-        num2 += Settings.MaxValueRange;
-        num1 += Settings.MaxValueRange;
+        values = DataHelper.GetValues(result, rangeName);
+        allValues.AddRange(values);
+        high += Settings.MaxValueRange;
+        low += Settings.MaxValueRange;
       }
-      while (values.Length - 1 == num2 - num1);
-      return (IEnumerable<object>)objectList;
+      while (values.Length - 1 == high - low);
+      return allValues;
     }
 
     public static ISearchResultCollection SafeFindAll(this IDirectorySearcher searcher, IDirectoryEntry root, string filter)
@@ -125,18 +122,18 @@ namespace LightLDAP.Utility
 	/// </summary>
 	public static ISearchResultCollection SafeFindAll(this IDirectorySearcher searcher, IDirectoryEntry root, string filter, string[] attributes)
     {
-      ISearchResultCollection allResults = (ISearchResultCollection) null;
+      ISearchResultCollection allResults = null;
       try
       {
         allResults = searcher.FindAll(root, filter, attributes);
       }
       catch (InvalidOperationException ex)
       {
-        Log.Error("Can't get the direct members", (Exception) ex, (object) new object());
+        Log.Error("Can't get the direct members", ex, new object());
       }
       catch (NotSupportedException ex)
       {
-        Log.Error("Can't search the specified directory", (Exception) ex, (object) new object());
+        Log.Error("Can't search the specified directory", ex, new object());
       }
       return allResults;
     }
@@ -145,13 +142,13 @@ namespace LightLDAP.Utility
     {
       // The DN is escaped before it goes into the filter so its characters cannot change the
       // filter's structure. Returns null when no group has that DN.
-      string filter = string.Format("(&(objectCategory=group)({0}={1}))", (object) ObjectAttribute.DistinguishedName, (object) EscapeHelper.EscapeCharacters(dn));
+      string filter = string.Format("(&(objectCategory=group)({0}={1}))", ObjectAttribute.DistinguishedName, EscapeHelper.EscapeCharacters(dn));
       ISearchResult searchResult = searcher.FindOne(root, filter, new string[1]
       {
         ObjectAttribute.SAMAccountName
       });
       if (searchResult == null)
-        return (string) null;
+        return null;
       return DataHelper.GetString(searchResult, ObjectAttribute.SAMAccountName);
     }
 
@@ -160,7 +157,7 @@ namespace LightLDAP.Utility
       Assert.ArgumentNotNullOrEmpty(userName, nameof (userName));
       Assert.ArgumentNotNullOrEmpty(attributeMapUserName, nameof (attributeMapUserName));
       // The attribute name goes into the filter unescaped; only the user name is escaped.
-      string filter = "(&(objectCategory=person)(objectClass=user)({0}={1}))".FormatWith((object) attributeMapUserName, (object) EscapeHelper.EscapeCharacters(userName));
+      string filter = "(&(objectCategory=person)(objectClass=user)({0}={1}))".FormatWith(attributeMapUserName, EscapeHelper.EscapeCharacters(userName));
       return searcher.FindOne(root, filter) != null;
     }
   }

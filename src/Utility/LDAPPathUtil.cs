@@ -38,21 +38,20 @@ namespace LightLDAP.Utility
 
     public static string GetDC(string ldapPath)
     {
-      string str1 = ldapPath;
-      string str2 = "dc=";
-      int num = str1.ToLower().IndexOf(str2);
-      if (num == -1)
-        num = str1.ToLower().IndexOf(",dc");
-      if (num > -1)
-        str1 = str1.Substring(num);
-      string[] strArray = str1.ToLower().Split(',');
-      if (strArray.Length != 0)
+      string path = ldapPath;
+      int index = path.ToLower().IndexOf("dc=");
+      if (index == -1)
+        index = path.ToLower().IndexOf(",dc");
+      if (index > -1)
+        path = path.Substring(index);
+      string[] parts = path.ToLower().Split(',');
+      if (parts.Length != 0)
       {
         StringBuilder stringBuilder = new StringBuilder();
-        foreach (string str3 in strArray)
+        foreach (string part in parts)
         {
-          if (str3.TrimStart().StartsWith("dc", true, CultureInfo.InvariantCulture))
-            stringBuilder.AppendFormat("{0},", str3);
+          if (part.TrimStart().StartsWith("dc", true, CultureInfo.InvariantCulture))
+            stringBuilder.AppendFormat("{0},", part);
         }
         return stringBuilder.ToString(0, stringBuilder.Length > 0 ? stringBuilder.Length - 1 : 0);
       }
@@ -65,13 +64,13 @@ namespace LightLDAP.Utility
     /// </summary>
     public static string GetFullOUName(string name)
     {
-      string str = name.ToLower();
-      int num = str.IndexOf("ou");
-      if (num > -1)
-        return name.Substring(num);
-      num = str.IndexOf("dc");
-      if (num > -1)
-        return name.Substring(num);
+      string lowerName = name.ToLower();
+      int index = lowerName.IndexOf("ou");
+      if (index > -1)
+        return name.Substring(index);
+      index = lowerName.IndexOf("dc");
+      if (index > -1)
+        return name.Substring(index);
       return name;
     }
 
@@ -96,12 +95,12 @@ namespace LightLDAP.Utility
     {
       Assert.ArgumentNotNullOrEmpty(ldapPath, nameof (ldapPath));
       if (!ldapPath.Contains(Constants.LdapPrefix))
-        return (string) null;
-      int num = ldapPath.IndexOf(Constants.LdapPrefix) + Constants.LdapPrefix.Length;
-      int length = ldapPath.IndexOf("/", num);
-      if (length < 0)
-        length = ldapPath.Length;
-      return ldapPath.Substring(num, length - num);
+        return null;
+      int start = ldapPath.IndexOf(Constants.LdapPrefix) + Constants.LdapPrefix.Length;
+      int end = ldapPath.IndexOf("/", start);
+      if (end < 0)
+        end = ldapPath.Length;
+      return ldapPath.Substring(start, end - start);
     }
 
     /// <summary>
@@ -117,8 +116,7 @@ namespace LightLDAP.Utility
         IPAddress address;
         if (server.Contains(":"))
         {
-          int num = server.IndexOf(":");
-          server = server.Substring(0, num);
+          server = server.Substring(0, server.IndexOf(":"));
         }
         if (!IPAddress.TryParse(server, out address))
           server += ".";
@@ -132,10 +130,10 @@ namespace LightLDAP.Utility
     /// </summary>
     public static string GetUniqueKey(string ldapPath, string userName, bool includeOu = false)
     {
-      string lower1 = (userName ?? string.Empty).ToLower();
+      string user = (userName ?? string.Empty).ToLower();
       string server = LDAPPathUtil.GetServer(ldapPath);
-      string lower2 = (includeOu ? LDAPPathUtil.GetFullOUName(ldapPath) : LDAPPathUtil.GetDC(ldapPath)).ToLower();
-      return Join(":", lower1, server, lower2);
+      string container = (includeOu ? LDAPPathUtil.GetFullOUName(ldapPath) : LDAPPathUtil.GetDC(ldapPath)).ToLower();
+      return Join(":", user, server, container);
     }
 
     /// <summary>
@@ -148,9 +146,9 @@ namespace LightLDAP.Utility
         throw new ProviderException(SR.GetString("INVALIDE_CONNECTION_STRING"));
       if (WebConfigurationManager.ConnectionStrings[connectionStringName] == null)
         throw new ProviderException(SR.GetString("MISSING_CONNECTION_STRING"));
-      System.Collections.Specialized.NameValueCollection nameValueCollection = Sitecore.StringUtil.ParseNameValueCollection(WebConfigurationManager.ConnectionStrings[connectionStringName].ProviderName.ToLower(), ';', '=');
-      if (!string.IsNullOrEmpty(nameValueCollection[parameterName]))
-        return nameValueCollection[parameterName];
+      System.Collections.Specialized.NameValueCollection parameters = Sitecore.StringUtil.ParseNameValueCollection(WebConfigurationManager.ConnectionStrings[connectionStringName].ProviderName.ToLower(), ';', '=');
+      if (!string.IsNullOrEmpty(parameters[parameterName]))
+        return parameters[parameterName];
       return string.Empty;
     }
   }

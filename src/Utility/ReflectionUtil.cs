@@ -12,12 +12,12 @@ namespace LightLDAP.Utility
     {
       // The target is null, so this only works for static fields, even though Instance is also in
       // the flags.
-      type.InvokeMember(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.SetField, (Binder) null, (object) null, new object[1]{ value });
+      type.InvokeMember(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.SetField, null, null, new object[1]{ value });
     }
 
     public static void SetField(System.Type type, string name, object obj, object value)
     {
-      type.InvokeMember(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.SetField, (Binder) null, obj, new object[1]
+      type.InvokeMember(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.SetField, null, obj, new object[1]
       {
         value
       });
@@ -28,17 +28,17 @@ namespace LightLDAP.Utility
     /// </summary>
     public static T GetField<T>(System.Type type, string name, object obj)
     {
-      return (T) type.InvokeMember(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.GetField, (Binder) null, obj, (object[]) null);
+      return (T) type.InvokeMember(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.GetField, null, obj, null);
     }
 
     public static void ExecuteStaticMethod(System.Type type, string methodName, object[] args)
     {
-      type.InvokeMember(methodName, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.InvokeMethod, (Binder) null, (object) null, args);
+      type.InvokeMember(methodName, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.InvokeMethod, null, null, args);
     }
 
     public static T ExecuteMethod<T>(System.Type type, string methodName, object obj, params object[] args)
     {
-      return (T) type.InvokeMember(methodName, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.InvokeMethod, (Binder) null, obj, args);
+      return (T) type.InvokeMember(methodName, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.InvokeMethod, null, obj, args);
     }
   }
 }

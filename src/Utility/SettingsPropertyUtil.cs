@@ -25,13 +25,13 @@ namespace LightLDAP.Utility
       if (string.IsNullOrEmpty(Settings.FullNamePropertyName))
         return;
       // CustomProviderData carries the directory attribute name that backs FullName.
-      SettingsProperty prop = new SettingsProperty("FullName", typeof (string), (SettingsProvider) ProfileManager.Provider, false, (object) null, SettingsSerializeAs.ProviderSpecific, new SettingsAttributeDictionary(), true, true)
+      SettingsProperty prop = new SettingsProperty("FullName", typeof (string), ProfileManager.Provider, false, null, SettingsSerializeAs.ProviderSpecific, new SettingsAttributeDictionary(), true, true)
       {
         Attributes = {
-          ["CustomProviderData"] = ((object) Settings.FullNamePropertyName)
+          ["CustomProviderData"] = Settings.FullNamePropertyName
         }
       };
-      SettingsPropertyUtil.mapTable.Add((object) "FullName", (object) prop);
+      SettingsPropertyUtil.mapTable.Add("FullName", prop);
     }
 
     /// <summary>
@@ -40,34 +40,34 @@ namespace LightLDAP.Utility
     /// </summary>
     public static SettingsPropertyCollection GetRelevantProperties(this SettingsPropertyCollection inputProperties, string providerName)
     {
-      Assert.ArgumentNotNull((object) providerName, nameof (providerName));
+      Assert.ArgumentNotNull(providerName, nameof (providerName));
       SettingsPropertyCollection properties = new SettingsPropertyCollection();
       foreach (SettingsProperty settingsProperty in inputProperties)
       {
         if (ADSettingsProperty.IsADProperty(settingsProperty))
-          properties.Add((SettingsProperty) new ADSettingsProperty(settingsProperty));
-        else if (SettingsPropertyUtil.mapTable.Contains((object) settingsProperty.Name))
-          properties.Add((SettingsProperty) new ADSettingsProperty((SettingsProperty) SettingsPropertyUtil.mapTable[(object) settingsProperty.Name]));
+          properties.Add(new ADSettingsProperty(settingsProperty));
+        else if (SettingsPropertyUtil.mapTable.Contains(settingsProperty.Name))
+          properties.Add(new ADSettingsProperty((SettingsProperty) SettingsPropertyUtil.mapTable[settingsProperty.Name]));
       }
       return properties;
     }
 
     public static SettingsPropertyValueCollection GetRelevantPropertyValues(this SettingsPropertyValueCollection inputValues, string providerName)
     {
-      Assert.ArgumentNotNull((object) providerName, nameof (providerName));
+      Assert.ArgumentNotNull(providerName, nameof (providerName));
       SettingsPropertyValueCollection propertyValues = new SettingsPropertyValueCollection();
       foreach (SettingsPropertyValue settingsPropertyValue in inputValues)
       {
         if (ADSettingsProperty.IsADProperty(settingsPropertyValue.Property))
           propertyValues.Add(settingsPropertyValue);
-        else if (SettingsPropertyUtil.mapTable.Contains((object) settingsPropertyValue.Name))
+        else if (SettingsPropertyUtil.mapTable.Contains(settingsPropertyValue.Name))
         {
           // Wraps the value in the mapped property while keeping its data and dirty flag, so that
           // changed values are still written back.
-          SettingsPropertyValue settingsPropertyValue1 = new SettingsPropertyValue((SettingsProperty) SettingsPropertyUtil.mapTable[(object) settingsPropertyValue.Name]);
-          settingsPropertyValue1.PropertyValue = settingsPropertyValue.PropertyValue;
-          settingsPropertyValue1.IsDirty = settingsPropertyValue.IsDirty;
-          propertyValues.Add(settingsPropertyValue1);
+          SettingsPropertyValue mappedValue = new SettingsPropertyValue((SettingsProperty) SettingsPropertyUtil.mapTable[settingsPropertyValue.Name]);
+          mappedValue.PropertyValue = settingsPropertyValue.PropertyValue;
+          mappedValue.IsDirty = settingsPropertyValue.IsDirty;
+          propertyValues.Add(mappedValue);
         }
       }
       return propertyValues;

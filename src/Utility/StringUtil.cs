@@ -18,7 +18,7 @@ namespace LightLDAP.Utility
     {
       StringBuilder stringBuilder = new StringBuilder();
       for (int index = 0; index < bytes.Length; ++index)
-        stringBuilder.AppendFormat("\\{0}", (object) bytes[index].ToString("X2"));
+        stringBuilder.AppendFormat("\\{0}", bytes[index].ToString("X2"));
       return stringBuilder.ToString();
     }
 
@@ -30,10 +30,10 @@ namespace LightLDAP.Utility
     {
       if (string.IsNullOrEmpty(value))
         return defaultValue;
-      bool result1;
-      if (!bool.TryParse(value, out result1))
+      bool result;
+      if (!bool.TryParse(value, out result))
         throw new ArgumentException("Value must be boolean", value);
-      return result1;
+      return result;
     }
 
     /// <summary>
@@ -44,20 +44,20 @@ namespace LightLDAP.Utility
     {
       if (string.IsNullOrEmpty(value))
         return defaultValue;
-      int result1;
-      if (!int.TryParse(value, out result1))
+      int result;
+      if (!int.TryParse(value, out result))
       {
         if (zeroAllowed)
           throw new ArgumentException("Value must be non negative integer", value);
         throw new ArgumentException("Value must be positive integer", value);
       }
-      if (zeroAllowed && result1 < 0)
+      if (zeroAllowed && result < 0)
         throw new ArgumentException("Value must be non negative integer", value);
-      if (!zeroAllowed && result1 <= 0)
+      if (!zeroAllowed && result <= 0)
         throw new ArgumentException("Value must be positive integer", value);
-      if (maxValueAllowed > 0 && result1 > maxValueAllowed)
-        throw new ArgumentException("Value too big: {0}".FormatWith((object) maxValueAllowed.ToString((IFormatProvider) CultureInfo.InvariantCulture)), value);
-      return result1;
+      if (maxValueAllowed > 0 && result > maxValueAllowed)
+        throw new ArgumentException("Value too big: {0}".FormatWith(maxValueAllowed.ToString(CultureInfo.InvariantCulture)), value);
+      return result;
     }
   }
 }
