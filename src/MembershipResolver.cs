@@ -253,7 +253,7 @@ namespace LightLDAP
             // throws.
             if (roleRow == null)
             {
-                ConditionLog.Debug(SR.GetString(SR.USER_IN_ROLE_NOT_FOUND), new object[] { roleName });
+                ConditionLog.Debug(SR.GetString(SR.USER_IN_ROLE_NOT_FOUND), roleName);
                 return false;
             }
 
@@ -275,7 +275,7 @@ namespace LightLDAP
 
             if (userRow != null)
             {
-                ConditionLog.Debug(SR.GetString(SR.USER_IN_ROLE_USER_NOT_FOUND), new object[] { userRow, roleRow });
+                ConditionLog.Debug(SR.GetString(SR.USER_IN_ROLE_USER_NOT_FOUND), userRow, roleRow);
                 return true;
             }
 
@@ -326,7 +326,7 @@ namespace LightLDAP
 
             if (roleRow == null)
             {
-                ConditionLog.Debug(SR.GetString(SR.GET_ROLE_MEMBERS), new object[] { roleName });
+                ConditionLog.Debug(SR.GetString(SR.GET_ROLE_MEMBERS), roleName);
                 if (throwIfRoleNotExist)
                 {
                     // Only the top-level call throws for a missing group; the nested calls get an
@@ -350,7 +350,7 @@ namespace LightLDAP
            
             if (srcBase != null)
             {
-                ConditionLog.Debug(SR.GetString(SR.GET_ROLE_MEMBERS_CONTAINS), new object[] { roleName, userPattern });
+                ConditionLog.Debug(SR.GetString(SR.GET_ROLE_MEMBERS_CONTAINS), roleName, userPattern);
                 foreach (ISearchResult sr in srcBase)
                 {
                     result.Add(DataHelper.GetString(sr, this.AttributeMapRoleName));
@@ -509,7 +509,7 @@ namespace LightLDAP
             
             if (result != null)
             {
-                ConditionLog.Debug(SR.GetString(SR.USER_PRIMARY_GROUP_FOUND_USER), new[] { userName });
+                ConditionLog.Debug(SR.GetString(SR.USER_PRIMARY_GROUP_FOUND_USER), userName);
                 int gidUser = DataHelper.GetInt(result,ObjectAttribute.PrimaryGroupID);
                 IDirectoryEntry entry = result.GetDirectoryEntry();
                 // tokenGroups is a computed attribute, so it has to be loaded explicitly with
@@ -526,7 +526,7 @@ namespace LightLDAP
                 }
 
                 tokenGroup.Append(")");
-                ConditionLog.Debug(SR.GetString(SR.USER_PRIMARY_GROUP_START), new object[] { userName });
+                ConditionLog.Debug(SR.GetString(SR.USER_PRIMARY_GROUP_START), userName);
                 ISearchResultCollection roleRowData;
                 using (var searcher = this.GetAdSearcher())
                 {

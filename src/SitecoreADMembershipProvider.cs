@@ -294,7 +294,7 @@ namespace LightLDAP
                 // No global filter check applies to creation.
                 this.SetCustomProperties(username);
                 membershipUser = new SitecoreADMembershipUser(membershipUser, false);
-                ConditionLog.Debug(SR.GetString(SR.CREATE_USER_DONE), ((SitecoreADMembershipUser)membershipUser).UserName);
+                ConditionLog.Debug(SR.GetString(SR.CREATE_USER_DONE), membershipUser.UserName);
                 return membershipUser;
             }
             else
@@ -561,7 +561,7 @@ namespace LightLDAP
                 membershipUser = new SitecoreADMembershipUser(membershipUser, false);
                 // Found users are cached under the name as passed in, not under the name returned
                 // by the directory.
-                this.source.UpdateUser(username, (SitecoreADMembershipUser)membershipUser);
+                this.source.UpdateUser(username, membershipUser);
                 return membershipUser;
             }
 
@@ -592,7 +592,7 @@ namespace LightLDAP
             {
                 ConditionLog.Debug(SR.GetString(SR.GET_USER_PK_FOUND), membershipUser.UserName);
                 membershipUser = new SitecoreADMembershipUser(membershipUser, false);
-                this.source.UpdateUser(membershipUser.UserName, (SitecoreADMembershipUser)membershipUser);
+                this.source.UpdateUser(membershipUser.UserName, membershipUser);
                 return membershipUser;
             }
 

@@ -14,7 +14,7 @@ namespace LightLDAP.Data
 
         protected CustomResultEntry(SearchResultEntry entry)
         {
-            Assert.ArgumentNotNull((object)entry, "entry");
+            Assert.ArgumentNotNull(entry, "entry");
 
             this.entry = entry;
         }

@@ -38,13 +38,13 @@ namespace LightLDAP.Data
         public event DataLengthChangedDelegate DataLengthChanged;
         private void InvokeDataLengthChanged(ICacheable obj)
         {
-            Sitecore.Caching.DataLengthChangedDelegate objA = this.DataLengthChanged;
-            if (objA != null)
-                objA(obj);
+            DataLengthChangedDelegate handler = this.DataLengthChanged;
+            if (handler != null)
+                handler(obj);
         }
         public long GetDataLength()
         {
-            return (long)dataLength;
+            return dataLength;
         }
         public bool Cacheable { get; set; }
         public bool Immutable

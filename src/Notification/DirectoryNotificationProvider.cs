@@ -104,9 +104,9 @@ namespace LightLDAP.Notification
 
             if (result.IsCompleted)
             {
-                Log.Warn("AD : attempt reconnecting...", (object)this);
+                Log.Warn("AD : attempt reconnecting...", this);
                 this.Reconnect();
-                Log.Warn("AD: reconnected", (object)this);
+                Log.Warn("AD: reconnected", this);
             }
             else
             {

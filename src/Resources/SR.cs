@@ -141,7 +141,7 @@ namespace LightLDAP.Resources
     public static string GetString(string name, string param)
     {
       Assert.IsNotNullOrEmpty(name, nameof (name));
-      return string.Format(SR._rm.GetString(name), (object) param);
+      return string.Format(SR._rm.GetString(name), param);
     }
 
     /// <summary>

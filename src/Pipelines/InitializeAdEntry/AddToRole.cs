@@ -17,7 +17,7 @@ namespace LightLDAP.Pipelines.InitializeAdEntry
 
     public void Process(InitializeAdEntryArgs args)
     {
-      Assert.ArgumentNotNull((object) args, nameof (args));
+      Assert.ArgumentNotNull(args, nameof (args));
       if (string.IsNullOrEmpty(this.RoleName))
         return;
       // Any failure only logs a warning and never stops the pipeline. That includes a group that
@@ -28,13 +28,13 @@ namespace LightLDAP.Pipelines.InitializeAdEntry
         {
           // The group's "Add" method takes the path of the new member, and nothing is saved until
           // CommitChanges.
-          role.Invoke("Add", (object) args.DirectoryEntry.Path);
+          role.Invoke("Add", args.DirectoryEntry.Path);
           role.CommitChanges();
         }
       }
       catch (Exception ex)
       {
-        Log.Warn("LDAP: can't add the {0} entry to the {1} role.".FormatWith((object) args.DirectoryEntry.Path, (object) this.RoleName), ex, (object) this);
+        Log.Warn("LDAP: can't add the {0} entry to the {1} role.".FormatWith(args.DirectoryEntry.Path, this.RoleName), ex, this);
       }
     }
 
@@ -47,12 +47,12 @@ namespace LightLDAP.Pipelines.InitializeAdEntry
       // The searcher is disposed after use; the entry returned from it is disposed by the caller.
       using (DirectorySearcher directorySearcher = new DirectorySearcher(root))
       {
-        directorySearcher.Filter = "(&(objectCategory=group)({0}={1}))".FormatWith((object) ObjectAttribute.SAMAccountName, (object) EscapeHelper.EscapeCharacters(this.RoleName));
+        directorySearcher.Filter = "(&(objectCategory=group)({0}={1}))".FormatWith(ObjectAttribute.SAMAccountName, EscapeHelper.EscapeCharacters(this.RoleName));
         SearchResult searchResult = directorySearcher.FindOne();
         if (searchResult != null)
           return searchResult.GetDirectoryEntry();
       }
-      return (DirectoryEntry) null;
+      return null;
     }
   }
 }
