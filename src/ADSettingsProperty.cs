@@ -63,7 +63,7 @@ namespace LightLDAP {
                 if (parts[0] == "ad") {
                     // A missing type segment defaults to "unicode string"; a missing name segment
                     // falls back to the settings property name.
-                    ADType = parts.Length > 1 ? parts[1] : "unicode string";
+                    ADType = parts.Length > 1 ? parts[1] : Constants.DefaultPropertyType;
                     ConditionLog.Debug("ADSettingsProperty.SetADSpecificFields - adType is set to {0}", ADType);
                     // When the first segment is not "ad", ADType and ADName both stay null.
                     ADName = parts.Length > 2 ? parts[2] : Name;

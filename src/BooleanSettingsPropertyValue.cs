@@ -32,7 +32,7 @@ namespace LightLDAP {
         }
 
         public override int Size {
-            get { return 1; }
+            get { return Configurations.Size.BoolSize; }
         }
     }
 }

@@ -15,7 +15,7 @@ namespace LightLDAP
     {
     }
 
-    public override int Size => 8;
+    public override int Size => Configurations.Size.LongSize;
 
     public override object PropertyValue
     {

@@ -772,8 +772,8 @@ namespace LightLDAP
                 // is then written to the directory.
                 if (string.IsNullOrEmpty(adUser.Comment))
                 {
-                    ConditionLog.Debug(SR.GetString(SR.UPDATE_USER_COMMENT), "Please enter a comment here");
-                    adUser.Comment = "Please enter a comment here";
+                    ConditionLog.Debug(SR.GetString(SR.UPDATE_USER_COMMENT), Constants.DefaultComment);
+                    adUser.Comment = Constants.DefaultComment;
                 }
                 
                 // The cache is invalidated only when a directory write happened. UpdateUser
@@ -1058,15 +1058,15 @@ namespace LightLDAP
             if (this.settings.DirectoryType == DirectoryObjectClass.User)
             {
                 // For User objects
-                isApproved = (DataHelper.GetInt(res, UserAccountControl) & 2) == 0;
+                isApproved = (DataHelper.GetInt(res, UserAccountControl) & (int)UserAccountControlBits.ADS_UF_ACCOUNTDISABLE) == 0;
 
                 // There are two ways to check whether account is locked. First, check AD object computed attribute if it is present.
                 // If it is not present use another way: check if the difference between LockoutTime attribute and the current time is less
                 // than or equal to lockout duration.
                 if (res.Properties.Contains(UserAccountControlComputed))
                 {
-                    // Bit 16 of the computed attribute marks the account as locked.
-                    if ((DataHelper.GetInt(res, UserAccountControlComputed) & 16) != 0)
+                    // The LOCKOUT bit of the computed attribute marks the account as locked.
+                    if ((DataHelper.GetInt(res, UserAccountControlComputed) & (int)ComputedBit.LOCKOUT) != 0)
                     {
                         isLockedOut = true;
                     }
@@ -1092,7 +1092,7 @@ namespace LightLDAP
 
                 // For inetOrgPerson objects the computed attribute is read without a Contains
                 // check, unlike the User branch.
-                if ((DataHelper.GetInt(res, UserAccountControlComputed) & 16) != 0)
+                if ((DataHelper.GetInt(res, UserAccountControlComputed) & (int)ComputedBit.LOCKOUT) != 0)
                 {
                     isLockedOut = true;
                 }
