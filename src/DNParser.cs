@@ -49,37 +49,37 @@ namespace LightLDAP
     public static DNParser Parse(string path)
     {
       Sitecore.Diagnostics.Assert.IsNotNullOrEmpty(path, "The path can't be empty");
-      var str = "";
+      var dn = "";
 
       if (path.ToLower().IndexOf("cn=") > -1)
-        str = path.Substring(path.ToLower().IndexOf("cn="));
+        dn = path.Substring(path.ToLower().IndexOf("cn="));
       else if (path.ToLower().IndexOf("ou=") > -1)
-        str = path.Substring(path.ToLower().IndexOf("ou="));
+        dn = path.Substring(path.ToLower().IndexOf("ou="));
       else if (path.ToLower().IndexOf(Constants.DC + "=") > 0)
-        str = path.Substring(path.ToLower().IndexOf(Constants.DC + "="));
+        dn = path.Substring(path.ToLower().IndexOf(Constants.DC + "="));
       else
-        str = path;
+        dn = path;
 
-      return new DNParser(str);
+      return new DNParser(dn);
     }
     /// <summary>
     /// Strips a DOMAIN\ prefix: "CORP\jdoe" gives "jdoe". Only the first backslash counts.
     /// </summary>
     public static string TrimDomain(string name)
     {
-      var intIndex = name.IndexOf('\\');
+      var index = name.IndexOf('\\');
 
-      if (intIndex > -1) return name.Substring(intIndex + 1);
+      if (index > -1) return name.Substring(index + 1);
       return name;
     }
     public static string[] TrimDomain(string[] names)
     {
-      var strArray = new string[names.Length];
+      var trimmed = new string[names.Length];
 
       for (var index = 0; index < names.Length; ++index)
-        strArray[index] = TrimDomain(names[index]);
+        trimmed[index] = TrimDomain(names[index]);
 
-      return strArray;
+      return trimmed;
     }
   }
 }

@@ -37,15 +37,15 @@ namespace LightLDAP
 
     public long GetInt64FromLargeInteger(object largeInteger)
     {
-      var source = new byte[8];
+      var bytes = new byte[8];
       var adsLargeInteger = (IAdsLargeInteger) largeInteger;
       // Each half is cut to 32 bits and laid out little-endian, low part first; LowPart 1 with
       // HighPart 2 gives 2·2^32 + 1 = 8589934593.
-      var num1 = (int) adsLargeInteger.LowPart;
-      var num2 = (int) adsLargeInteger.HighPart;
-      BitConverter.GetBytes(num1).CopyTo(source, 0);
-      BitConverter.GetBytes(num2).CopyTo(source, 4);
-      return BitConverter.ToInt64(source, 0);
+      var lowPart = (int) adsLargeInteger.LowPart;
+      var highPart = (int) adsLargeInteger.HighPart;
+      BitConverter.GetBytes(lowPart).CopyTo(bytes, 0);
+      BitConverter.GetBytes(highPart).CopyTo(bytes, 4);
+      return BitConverter.ToInt64(bytes, 0);
     }
 
     [ComImport]

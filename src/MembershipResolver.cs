@@ -293,11 +293,11 @@ namespace LightLDAP
                     visited = visited ?? new HashSet<string>(StringComparer.OrdinalIgnoreCase) { roleName };
                     foreach (ISearchResult parentRole in parentRoles)
                     {
-                        var pr = DNParser.Parse(parentRole.Path);
+                        var parentDn = DNParser.Parse(parentRole.Path);
                         string parentName;
                         using(var searcher = this.GetAdSearcher())
                         {
-                            parentName = searcher.GetSAMAccountNameByDN(this.Root, pr.ToString());    
+                            parentName = searcher.GetSAMAccountNameByDN(this.Root, parentDn.ToString());    
                         }
                         
                         // Recurses through each group that is itself a member of this one, always
@@ -342,28 +342,28 @@ namespace LightLDAP
             // The user pattern is escaped with the second argument false, so wildcards such as "*"
             // stay active while the group DN and name are fully escaped.
             filter = "(&(objectCategory=person)({0}={1})(|(primaryGroupID={2})(memberOf={3})))".FormatWith(this.AttributeMapRoleName, EscapeHelper.EscapeCharacters(userPattern, false), gidRole, EscapeHelper.EscapeCharacters(roleDn.ToString()));
-            ISearchResultCollection srcBase = null;
+            ISearchResultCollection members = null;
             using (var searcher = this.GetAdSearcher())
             {
-                srcBase = searcher.SafeFindAll(this.Root, filter);    
+                members = searcher.SafeFindAll(this.Root, filter);    
             }
            
-            if (srcBase != null)
+            if (members != null)
             {
                 ConditionLog.Debug(SR.GetString(SR.GET_ROLE_MEMBERS_CONTAINS), roleName, userPattern);
-                foreach (ISearchResult sr in srcBase)
+                foreach (ISearchResult member in members)
                 {
-                    result.Add(DataHelper.GetString(sr, this.AttributeMapRoleName));
+                    result.Add(DataHelper.GetString(member, this.AttributeMapRoleName));
                 }
 
                 if (includeIndirectMembers)
                 {
                     ConditionLog.Debug(SR.GetString(SR.GET_ROLE_MEMBERS_SEARCH));
-                    string sFilter = "(&(objectCategory=group)(memberOf={0}))".FormatWith(EscapeHelper.EscapeCharacters(roleDn.ToString()));
+                    string nestedFilter = "(&(objectCategory=group)(memberOf={0}))".FormatWith(EscapeHelper.EscapeCharacters(roleDn.ToString()));
                     ISearchResultCollection results = null;
                     using (var searcher = this.GetAdSearcher())
                     {
-                        results = searcher.SafeFindAll(this.Root, sFilter);    
+                        results = searcher.SafeFindAll(this.Root, nestedFilter);    
                     }
                     
                     if (results != null)

@@ -152,7 +152,7 @@ namespace LightLDAP
         public override ProfileInfoCollection FindInactiveProfilesByUserName(ProfileAuthenticationOption authenticationOption, string usernameToMatch, DateTime userInactiveSinceDate, int pageIndex, int pageSize, out int totalRecords)
         {
             CheckUtil.StopIfNotInitialized(this.isInitialized);
-            ChechPageArguments(pageIndex, pageSize);
+            CheckPageArguments(pageIndex, pageSize);
             var result = new ProfileInfoCollection();
             // Only the user-supplied name is escaped. The whenChanged clause is appended after
             // escaping, so its parentheses stay filter syntax even though escaping is switched off
@@ -192,7 +192,7 @@ namespace LightLDAP
         public override ProfileInfoCollection FindProfilesByUserName(ProfileAuthenticationOption authenticationOption, string usernameToMatch, int pageIndex, int pageSize, out int totalRecords)
         {
             CheckUtil.StopIfNotInitialized(this.isInitialized);
-            ChechPageArguments(pageIndex, pageSize);
+            CheckPageArguments(pageIndex, pageSize);
             totalRecords = 0;
             var result = new ProfileInfoCollection();
             MembershipUserCollection users;
@@ -244,7 +244,7 @@ namespace LightLDAP
         public override ProfileInfoCollection GetAllInactiveProfiles(ProfileAuthenticationOption authenticationOption, DateTime userInactiveSinceDate, int pageIndex, int pageSize, out int totalRecords)
         {
             CheckUtil.StopIfNotInitialized(this.isInitialized);
-            ChechPageArguments(pageIndex, pageSize);
+            CheckPageArguments(pageIndex, pageSize);
             var result = new ProfileInfoCollection();
             var filter = "*)(whenChanged<={0}".FormatWith(userInactiveSinceDate.ToUniversalTime().ToString("yyyyMMddHHmmss.0Z"));
             MembershipUserCollection users;
@@ -279,7 +279,7 @@ namespace LightLDAP
         public override ProfileInfoCollection GetAllProfiles(ProfileAuthenticationOption authenticationOption, int pageIndex, int pageSize, out int totalRecords)
         {
             CheckUtil.StopIfNotInitialized(this.isInitialized);
-            ChechPageArguments(pageIndex, pageSize);
+            CheckPageArguments(pageIndex, pageSize);
             var result = new ProfileInfoCollection();
             MembershipUserCollection users;
             using (var sizeLimitSwitcher = Switcher<SizeLimitHolder, SizeLimitHolder>.CurrentValue == null ? new SizeLimitSwitcher(int.MaxValue) : null)
@@ -323,7 +323,7 @@ namespace LightLDAP
         public override int GetNumberOfInactiveProfiles(ProfileAuthenticationOption authenticationOption, DateTime userInactiveSinceDate)
         {
             var dummy = 0;
-            // With page 0 and int.MaxValue as the size, ChechPageArguments accepts the call,
+            // With page 0 and int.MaxValue as the size, CheckPageArguments accepts the call,
             // because the last index is 0 + int.MaxValue - 1. The count returned is the size of
             // that single page, not totalRecords.
             return this.GetAllInactiveProfiles(authenticationOption, userInactiveSinceDate, 0, int.MaxValue, out dummy).Count;
@@ -371,15 +371,15 @@ namespace LightLDAP
                     // A multi-valued attribute comes back as an array and is flattened into one
                     // string, with every value followed by "\n", including the last.
                     // SetPropertyValues splits on "\n" to turn that string back into values.
-                    var oArray = objValue as object[];
-                    if (oArray != null)
+                    var values = objValue as object[];
+                    if (values != null)
                     {
-                        var tempStr = string.Empty;
-                        foreach (var t in oArray)
+                        var joined = string.Empty;
+                        foreach (var value in values)
                         {
-                            tempStr += t + "\n";
+                            joined += value + "\n";
                         }
-                        objValue = tempStr;
+                        objValue = joined;
                     }
                     // A missing attribute falls back to the property's configured default.
                     settingsPropertyValue.PropertyValue = objValue ?? settingsPropertyValue.DefaultValue;
@@ -545,20 +545,20 @@ namespace LightLDAP
                             // Empty lines are dropped and each line loses a trailing "\r", so text
                             // with Windows line endings and the trailing "\n" produced by
                             // GetPropertyValues do not create empty or "\r"-suffixed values.
-                            var tempStr = settingsPropertyValue.PropertyValue.ToString().Split(new [] {'\n'}, StringSplitOptions.RemoveEmptyEntries);
-                            var mvIsValid = new List<object>();
-                            foreach (var str in tempStr)
+                            var lines = settingsPropertyValue.PropertyValue.ToString().Split(new [] {'\n'}, StringSplitOptions.RemoveEmptyEntries);
+                            var values = new List<object>();
+                            foreach (var line in lines)
                             {
-                                mvIsValid.Add(str.Trim('\r'));
+                                values.Add(line.Trim('\r'));
                             }
-                            if (mvIsValid.Count != 0)
+                            if (values.Count != 0)
                             {
                                 // The values are written in reverse of their line order. An empty
                                 // list is left as is and written as an empty array.
-                                mvIsValid.Reverse();
+                                values.Reverse();
                             }
 
-                            user.SetPropertyMultilineValue(((ADSettingsProperty)settingsPropertyValue.Property).ADName, mvIsValid.ToArray());
+                            user.SetPropertyMultilineValue(((ADSettingsProperty)settingsPropertyValue.Property).ADName, values.ToArray());
                         }
                         else
                         {
@@ -594,7 +594,7 @@ namespace LightLDAP
         /// <param name="pageSize">Size of the page.</param>
         /// <exception cref="System.ArgumentException">
         /// </exception>
-        private static void ChechPageArguments(int pageIndex, int pageSize)
+        private static void CheckPageArguments(int pageIndex, int pageSize)
         {
             if (pageIndex < 0)
             {

@@ -242,11 +242,11 @@ namespace LightLDAP
 
       // A non-empty cache is returned as it is once it has been loaded in full. The directory is
       // searched when the cache is empty or holds only roles created or reported before that load.
-      var role = this.GetRoles();
+      var roles = this.GetRoles();
 
-      if (this.allRolesCached && role.Length > 0)
+      if (this.allRolesCached && roles.Length > 0)
       {
-        return role;
+        return roles;
       }
 
       using (var searcher = this.resolver.GetAdSearcher())
@@ -263,12 +263,12 @@ namespace LightLDAP
 
           foreach (var result in fullList)
           {
-            var rolName = DataHelper.GetString(result, ObjectAttribute.SAMAccountName);
+            var roleName = DataHelper.GetString(result, ObjectAttribute.SAMAccountName);
             // Roles are keyed by their objectSid, which is the same key the notification handlers
             // build, so later events can find these entries.
             var roleId = new SecurityIdentifier((byte[])DataHelper.GetPropertyValue(result, ObjectAttribute.ObjectSID), 0);
-            this.cache.SetObject(roleId, rolName);
-            ConditionLog.Debug(SR.GetString(SR.ROLE_FOUND), rolName);
+            this.cache.SetObject(roleId, roleName);
+            ConditionLog.Debug(SR.GetString(SR.ROLE_FOUND), roleName);
           }
 
           ConditionLog.Debug(SR.GetString(SR.ROLES_FOUND), this.cache.InnerCache.Count);

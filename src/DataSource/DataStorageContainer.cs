@@ -25,11 +25,11 @@ namespace LightLDAP.DataSource
     {
         #region Static fields
         private readonly static object lockObject = new object();
-        private readonly static Hashtable starages = new Hashtable();
+        private readonly static Hashtable storages = new Hashtable();
         #endregion
 
         #region Static methods
-        public static PartialDataSource GetPartialSource(string path, string user, string password, string attributeMapName, bool userNotification)
+        public static PartialDataSource GetPartialSource(string path, string user, string password, string attributeMapName, bool useNotification)
         {
             Assert.ArgumentNotNullOrEmpty(path, "path");
 
@@ -40,14 +40,14 @@ namespace LightLDAP.DataSource
                     + (user ?? string.Empty).ToLower();
             // The first lookup is lock-free; the check is repeated inside the lock so two threads
             // cannot both create and add the same key, since Hashtable.Add throws on a duplicate.
-            if (starages.Contains(key))
-                return (PartialDataSource)starages[key];
+            if (storages.Contains(key))
+                return (PartialDataSource)storages[key];
             lock (lockObject)
             {
-                if (starages.Contains(key))
-                    return (PartialDataSource)starages[key];
-                var result = new PartialDataSource(path, user, password, attributeMapName, userNotification);
-                starages.Add(key, result);
+                if (storages.Contains(key))
+                    return (PartialDataSource)storages[key];
+                var result = new PartialDataSource(path, user, password, attributeMapName, useNotification);
+                storages.Add(key, result);
                 return result;
             }
         }

@@ -19,12 +19,12 @@ namespace LightLDAP.Helpers
             return GetConnection(path, new NetworkCredential(user, password));
         }
 
-        public static LdapConnection GetConnection(string path, NetworkCredential creadential)
+        public static LdapConnection GetConnection(string path, NetworkCredential credential)
         {
             // Negotiate authentication, with signing and sealing switched on below, protects the
             // traffic with integrity and encryption. Referral chasing is off, so only the named
             // server is queried.
-            var connection = new LdapConnection(new LdapDirectoryIdentifier(path), creadential, AuthType.Negotiate);
+            var connection = new LdapConnection(new LdapDirectoryIdentifier(path), credential, AuthType.Negotiate);
 
             connection.SessionOptions.ProtocolVersion = 3;
             connection.SessionOptions.ReferralChasing = ReferralChasingOptions.None;

@@ -47,7 +47,7 @@ namespace LightLDAP.Notification
         #endregion
 
 
-        #region Public Methodss
+        #region Public Methods
 
         /// <summary>
         /// Starts an asynchronous subtree search that carries the notification control. The server
