@@ -246,7 +246,7 @@ namespace LightLDAP
             ISearchResult roleRow;
             using (var searcher = this.GetAdSearcher())
             {
-                roleRow = DirectoryExtension.FindOne(searcher, this.Root, filter, ObjectAttribute.PrimaryGroupToken);
+                roleRow = searcher.FindOne(this.Root, filter, ObjectAttribute.PrimaryGroupToken);
             }
 
             // A missing group means the user is not in it; unlike GetRoleMembers this never
@@ -321,7 +321,7 @@ namespace LightLDAP
             ISearchResult roleRow;
             using (var searcher = this.GetAdSearcher())
             {
-                roleRow = DirectoryExtension.FindOne(searcher, this.Root, filter, ObjectAttribute.PrimaryGroupToken);
+                roleRow = searcher.FindOne(this.Root, filter, ObjectAttribute.PrimaryGroupToken);
             }
 
             if (roleRow == null)
@@ -410,7 +410,7 @@ namespace LightLDAP
                 ISearchResult row;
                 using (var searcher = this.GetAdSearcher())
                 {
-                    row = DirectoryExtension.FindOne(searcher, this.Root, filter, ObjectAttribute.MemberOf);
+                    row = searcher.FindOne(this.Root, filter, ObjectAttribute.MemberOf);
                 }
                 if (row != null)
                 {
@@ -420,7 +420,7 @@ namespace LightLDAP
                     {
                         // The lookups by DN run here, while the searcher in this using block is
                         // still open, and once for both AddRange calls below.
-                        sequence = DataHelper.GetStrings(row, ObjectAttribute.MemberOf).Select(s => DirectoryExtension.GetSAMAccountNameByDN(searcher, this.Root, s)).Distinct().Where(s => !string.IsNullOrEmpty(s)).ToList();    
+                        sequence = DataHelper.GetStrings(row, ObjectAttribute.MemberOf).Select(s => searcher.GetSAMAccountNameByDN(this.Root, s)).Distinct().Where(s => !string.IsNullOrEmpty(s)).ToList();    
                     }
                    
                     roles.AddRange(sequence);
@@ -448,7 +448,7 @@ namespace LightLDAP
             IEnumerable<object> rows;
             using (var searcher = this.GetAdSearcher())
             {
-                rows = DirectoryExtension.FindLargeAttributeRange(searcher, this.Root, filter, ObjectAttribute.MemberOf);    
+                rows = searcher.FindLargeAttributeRange(this.Root, filter, ObjectAttribute.MemberOf);    
             }
             
             // When the user is not found, the primary group is ignored as well and an empty list
@@ -504,7 +504,7 @@ namespace LightLDAP
             ISearchResult result;
             using (var searcher = this.GetAdSearcher())
             {
-                result = DirectoryExtension.FindOne(searcher, this.Root, filter, ObjectAttribute.PrimaryGroupID);    
+                result = searcher.FindOne(this.Root, filter, ObjectAttribute.PrimaryGroupID);    
             }
             
             if (result != null)
@@ -530,7 +530,7 @@ namespace LightLDAP
                 ISearchResultCollection roleRowData;
                 using (var searcher = this.GetAdSearcher())
                 {
-                    roleRowData = DirectoryExtension.SafeFindAll(searcher, this.Root, tokenGroup.ToString(), new[] { ObjectAttribute.PrimaryGroupToken, ObjectAttribute.SAMAccountName });    
+                    roleRowData = searcher.SafeFindAll(this.Root, tokenGroup.ToString(), new[] { ObjectAttribute.PrimaryGroupToken, ObjectAttribute.SAMAccountName });    
                 }
                 
                 if (roleRowData != null)

@@ -80,7 +80,6 @@ namespace LightLDAP.Data
             {
                 Assert.IsNull(collection.FirstOrDefault(s => string.IsNullOrEmpty(s)), "the list contains null or empty value");
                 var items = collection.Where(s => Contains(s) == false)
-                                .Select(s => s)
                                 .Distinct()
                                 .ToArray();
                 if (items.Count() > 0)
@@ -109,7 +108,6 @@ namespace LightLDAP.Data
         public new int RemoveAll(Predicate<string> match)
         {
             var items = this.Where(s => match(s))
-                            .Select(s => s)
                             .ToArray();
             int result = 0;
             if (items.Count() > 0)
@@ -160,7 +158,7 @@ namespace LightLDAP.Data
         public new void InsertRange(int index, IEnumerable<string> collection)
         {
             Assert.IsNull(collection.FirstOrDefault(s => string.IsNullOrEmpty(s)), "the list contains null or empty value");
-            var items = collection.Where(s => Contains(s) == false).Select(s => s).Distinct().ToArray();
+            var items = collection.Where(s => Contains(s) == false).Distinct().ToArray();
             if (items.Count() > 0)
             {
                 base.InsertRange(index, items);
